@@ -24,7 +24,7 @@ namespace Stratum.Game
         MaterialPropertyBlock _mpb;
         static readonly int BaseColor = Shader.PropertyToID("_BaseColor");
         static readonly int LightId = Shader.PropertyToID("_Light");
-        const byte StillFlag = 2;
+        const byte StillFlag = Wire.Flags.Still;
 
         sealed class Avatar
         {
