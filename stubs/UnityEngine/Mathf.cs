@@ -1,4 +1,4 @@
-// Stand-in for Unity's Mathf and Random: the same formulas as Unity, so generated textures come out alike.
+// Stand-in for Unity's Mathf and Random: the same formulas as Unity, so textures painted in code come out alike.
 using System;
 
 namespace UnityEngine
