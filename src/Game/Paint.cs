@@ -9,7 +9,7 @@ namespace Stratum.Game
     /// </summary>
     public sealed class Paint
     {
-        public const int S = 64;
+        public const int S = 64, N = S;
 
         public readonly Color[] C = new Color[S * S];
         public readonly float[] H = new float[S * S];
