@@ -51,7 +51,7 @@ namespace UnityEngine
             if (_recording && _clip == null) _recording = false;
             if (!_recording) return;
             int n = _clip.samples;
-            long now = (long)((Time.unscaledTime - _startedAt) * _clip.frequency);
+            long now = Math.Max(_written, (long)((Time.unscaledTime - _startedAt) * _clip.frequency));   // Host.Reset sets time back
             if (!_loop && now >= n) { now = n; _recording = false; }
             for (long k = Math.Max(_written, now - n); k < now; k++)
             {
