@@ -30,6 +30,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => _values[name] = value;
         public void SetInt(string name, int value) => _values[name] = value;
         public void SetColor(string name, Color value) => _values[name] = value;
+        public void SetTexture(string name, Texture value) => _values[name] = value;
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
     }
@@ -68,11 +69,17 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Rendering.IndexFormat indexFormat { get; set; }
         public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
+        public void SetUVs(int channel, List<Vector3> uvs) => _uvs[channel] = uvs.ToArray();
+        public void Clear() { vertices = normals = new Vector3[0]; colors = new Color[0]; triangles = new int[0]; _uvs.Clear(); }
+        readonly Dictionary<int, Vector3[]> _uvs = new();
         public void SetTriangles(List<int> triangles, int submesh) => this.triangles = triangles.ToArray();
         // Nothing is drawn or culled, so there is nothing to work out.
         public void RecalculateNormals() { }
