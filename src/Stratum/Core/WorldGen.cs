@@ -77,7 +77,7 @@ namespace Stratum.Core
         static readonly (byte id, int n, int y0, int y1, int size)[] Ores =
         {
             (Blocks.CoalOre, 14, 5, 128, 9), (Blocks.CopperOre, 9, 5, 96, 7), (Blocks.IronOre, 8, 5, 64, 6), (Blocks.GoldOre, 2, 5, 32, 6),
-            (Blocks.DiamondOre, 1, 14, 20, 5), (Blocks.MaxiteOre, 4, 14, 28, 6), (Blocks.IceloreOre, 2, 14, 48, 5),
+            (Blocks.DiamondOre, 1, 18, 30, 5), (Blocks.MaxiteOre, 4, 18, 36, 6), (Blocks.IceloreOre, 2, 18, 48, 5),
             (Blocks.EmberOre, 6, 1, 24, 5), (Blocks.Sunstone, 3, 1, 24, 5),
         };
         const int Crimson = 18;   // the crimson layer lies below about this height
