@@ -367,8 +367,8 @@ namespace Stratum.Game
                 case MobKind.Imp: Imp(m); break;
                 case MobKind.GoldenBoar: Colossus(m); break;
                 case MobKind.Villager: Villager(m); break;
-                case MobKind.Boat: Boat(m); break;
-                case MobKind.Minecart: Cart(m); break;
+                case MobKind.Boat: case MobKind.MountBoat: Boat(m); break;
+                case MobKind.Minecart: case MobKind.MountPillar: Cart(m); break;
             }
             return m;
         }
