@@ -162,14 +162,15 @@ namespace Stratum.Core
             return null;
         }
 
-        // no creature may be made on peaceful; animals come out on grass by day, the rest in the dark
+        // animals come out on grass by day, the hostile in the dark (never on peaceful), imps on crimson ground,
+        // and the one Wormling under desert nights
         MobKind? Pick(Biome b, byte ground, bool dark)
         {
             int n = _r.Next(100);
             if (ground == Blocks.CrimsonStone || ground == Blocks.Ash) return Difficulty > 0 ? MobKind.Imp : null;
-            if (dark) return Difficulty == 0 ? null
-                : n < 3 && b == Biome.Desert && !_mobs.Exists(m => m.Kind == MobKind.Wormling) ? MobKind.Wormling
-                : n < 4 ? MobKind.GoldenBoar : n < 40 ? MobKind.Ghoul : n < 70 ? MobKind.BoneArcher : MobKind.Crawler;
+            if (dark) return Difficulty == 0 ? null : n == 0 ? MobKind.GoldenBoar
+                : n < 4 && b == Biome.Desert && !_mobs.Exists(m => m.Kind == MobKind.Wormling) ? MobKind.Wormling
+                : n < 40 ? MobKind.Ghoul : n < 70 ? MobKind.BoneArcher : MobKind.Crawler;
             if (ground != Blocks.Grass && ground != Blocks.SnowyGrass) return null;
             bool cold = b == Biome.Glacier || b == Biome.Tundra || b == Biome.Taiga;
             return cold ? (n < 60 ? MobKind.Sheep : MobKind.Cow) : (MobKind)(n % 4);
@@ -213,6 +214,17 @@ namespace Stratum.Core
             }
             Mob mate = m.Love > 0 ? _mobs.Find(o => o != m && o.Kind == m.Kind && o.Love > 0 && o.Dead <= 0 && Dist2(o, m.X, m.Y, m.Z) < 64) : null;
             if (m.Panic > 0) speed = d.Speed * 1.4f;                // GoX/GoZ point away from what hurt it
+            else if (mate != null)
+            {
+                m.GoX = mate.X; m.GoZ = mate.Z; speed = d.Speed * 0.6f;
+                if (Dist2(mate, m.X, m.Y, m.Z) < 2.25f)
+                {
+                    m.Love = mate.Love = 0; m.Rest = mate.Rest = 300;
+                    var baby = Add(m.Kind, (m.X + mate.X) / 2, m.Y, (m.Z + mate.Z) / 2, m.Yaw);
+                    baby.More = MobMore.Baby;
+                    if (d.Say != null) Sound?.Invoke(baby, d.Say);
+                }
+            }
             else if (has)
             {
                 float dist = MathF.Sqrt(best);
@@ -234,17 +246,6 @@ namespace Stratum.Core
                     speed = d.Speed;
                     if (dist < d.HalfW + 1.2f && MathF.Abs(t.Y - m.Y) < 2 && m.Cool <= 0)
                     { m.Cool = 1; m.AttackT = 0.4f; HitPlayer?.Invoke(t.Id, Scaled(d.Damage), m.X, m.Z, m); }
-                }
-            }
-            else if (mate != null)
-            {
-                m.GoX = mate.X; m.GoZ = mate.Z; speed = d.Speed * 0.6f;
-                if (Dist2(mate, m.X, m.Y, m.Z) < 2.25f)
-                {
-                    m.Love = mate.Love = 0; m.Rest = mate.Rest = 300;
-                    var baby = Add(m.Kind, (m.X + mate.X) / 2, m.Y, (m.Z + mate.Z) / 2, m.Yaw);
-                    baby.More = MobMore.Baby;
-                    if (d.Say != null) Sound?.Invoke(baby, d.Say);
                 }
             }
             else
