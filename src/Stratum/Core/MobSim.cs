@@ -255,7 +255,7 @@ namespace Stratum.Core
                     bool home = m.Kind == MobKind.Villager;
                     m.Wait = Rnd(3, 9); m.Going = _r.Next(3) > 0;
                     m.GoX = (home ? m.HomeX : m.X) + Rnd(-8, 8); m.GoZ = (home ? m.HomeZ : m.Z) + Rnd(-8, 8);
-                    m.GoY = Floor(m) + Rnd(1.5f, 4);
+                    if (d.Flies) m.GoY = Floor(m) + Rnd(1.5f, 4);      // fliers keep a little over the ground
                 }
                 speed = m.Going ? d.Speed * 0.5f : 0;
             }
