@@ -13,6 +13,9 @@ namespace UnityEngine
     {
         public static string version => "1.0";
 
+        // Nothing closes here: the host sees Host.QuitAsked and stops.
+        public static void Quit() => Host.QuitAsked = true;
+
         // The folder named by STRATUM_DATA, else one under the user's home.
         public static string persistentDataPath
         {

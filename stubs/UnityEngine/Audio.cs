@@ -53,6 +53,9 @@ namespace UnityEngine
         }
     }
 
+    // What the player hears from; nothing here has a device to hear with.
+    public sealed class AudioListener : Behaviour { }
+
     public sealed class AudioSource : Behaviour
     {
         bool _playing;

@@ -19,6 +19,7 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
+        public string tag { get; set; } = "Untagged";
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 

@@ -17,6 +17,9 @@ namespace UnityEngine
         // Per-frame work of other parts of the stand-in: after the Updates, before the destroys.
         public static event Action AfterUpdate;
 
+        // Set when the game calls Application.Quit.
+        public static bool QuitAsked { get; internal set; }
+
         // Runs every [RuntimeInitializeOnLoadMethod], as Unity's player does when it starts a game with no scenes.
         public static void Boot()
         {
@@ -44,6 +47,7 @@ namespace UnityEngine
             foreach (var b in live) if (b.Live) MonoBehaviour.Send(b, "Update");
             AfterUpdate?.Invoke();
             Flush();
+            foreach (var l in Object.FindObjectsOfType<UI.LayoutGroup>()) if (l.enabled) l.Lay();
         }
 
         // Destroys every object and starts time, input and PlayerPrefs over (for tests, run one at a time).
@@ -56,6 +60,7 @@ namespace UnityEngine
             Mouse.current = new Mouse();
             _move = _scroll = Vector2.zero;
             Cursor.lockState = CursorLockMode.None;
+            QuitAsked = false;
             PlayerPrefs.Forget();
         }
 

@@ -4,7 +4,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Space, Enter, Tab, A, C, D, S, V, W, LeftShift, RightShift, LeftCtrl, NumpadEnter }
+    public enum Key { None, Space, Enter, Tab, A, C, D, S, V, W, LeftShift, RightShift, LeftCtrl, NumpadEnter, Escape }
 
     public class InputDevice { }
 
@@ -44,6 +44,7 @@ namespace UnityEngine.InputSystem
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];
         public KeyControl tabKey => this[Key.Tab];
+        public KeyControl escapeKey => this[Key.Escape];
         public KeyControl leftShiftKey => this[Key.LeftShift];
         public KeyControl leftCtrlKey => this[Key.LeftCtrl];
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Time, Screen and Cursor: values the Host sets as it runs frames.
+// Stand-in for Unity's Time, Screen, QualitySettings and Cursor: values the Host sets as it runs frames, and settings kept.
 using System.Diagnostics;
 
 namespace UnityEngine
@@ -32,6 +32,12 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
+        public static bool fullScreen { get; set; } = true;
+    }
+
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
     }
 
     public enum CursorLockMode { None, Locked, Confined }

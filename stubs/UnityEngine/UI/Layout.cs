@@ -1,4 +1,5 @@
-// Stand-in for Unity's UnityEngine.UI canvas helpers and layout components: they keep their settings; nothing is laid out.
+// Stand-in for Unity's UnityEngine.UI canvas helpers and layout components: they keep their settings; layout groups place their children as Unity's do.
+using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -36,6 +37,26 @@ namespace UnityEngine.UI
     {
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
+
+        // The Host lays out after each frame's destroys, as Unity does before it draws.
+        internal abstract void Lay();
+
+        protected List<RectTransform> Children()
+        {
+            var kids = new List<RectTransform>();
+            foreach (Transform t in transform) if (t.gameObject.activeSelf && t is RectTransform r) kids.Add(r);
+            return kids;
+        }
+
+        protected float Inner => ((RectTransform)transform).rect.width - padding.left - padding.right;
+
+        // Hung from the parent's top left corner, x and y measured inward from it.
+        protected static void Put(RectTransform c, float x, float y, float w, float h)
+        {
+            c.anchorMin = c.anchorMax = new Vector2(0, 1);
+            c.sizeDelta = new Vector2(w, h);
+            c.anchoredPosition = new Vector2(x + w * c.pivot.x, -y - h * (1 - c.pivot.y));
+        }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -47,7 +68,19 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
     }
 
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+        internal override void Lay()
+        {
+            float y = padding.top;
+            foreach (var c in Children())
+            {
+                var r = c.rect;
+                Put(c, padding.left, y, childControlWidth ? Inner : r.width, r.height);
+                y += r.height + spacing;
+            }
+        }
+    }
 
     public class GridLayoutGroup : LayoutGroup
     {
@@ -56,5 +89,13 @@ namespace UnityEngine.UI
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
         public int constraintCount { get; set; } = 2;
+
+        internal override void Lay()
+        {
+            var kids = Children();
+            int cols = constraint == Constraint.FixedColumnCount ? constraintCount : System.Math.Max(1, (int)((Inner + spacing.x) / (cellSize.x + spacing.x)));
+            for (int i = 0; i < kids.Count; i++)
+                Put(kids[i], padding.left + i % cols * (cellSize.x + spacing.x), padding.top + i / cols * (cellSize.y + spacing.y), cellSize.x, cellSize.y);
+        }
     }
 }

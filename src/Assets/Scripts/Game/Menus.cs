@@ -466,7 +466,7 @@ namespace Stratum.Game
             UIKit.Place((RectTransform)_modeBtn.transform, 0, 1, 70, -378, 372, 68);
 
             _diffBtn = UIKit.Button(card.transform, "Difficulty: Normal",
-                () => { _newDifficulty = (_newDifficulty + 1) % 3; UpdateMode(); }, 28, false);
+                () => { _newDifficulty = (_newDifficulty + 1) % GameRoot.DifficultyNames.Length; UpdateMode(); }, 28, false);
             UIKit.Place((RectTransform)_diffBtn.transform, 0, 1, 458, -378, 372, 68);
 
             var hint = UIKit.Label(card.transform, "", 21, UIKit.Dim, TextAnchor.UpperLeft);
