@@ -22,6 +22,9 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public Color backgroundColor { get; set; }
+        public RenderTexture targetTexture { get; set; }
+
+        public void Render() { }
 
         // Pixels from the bottom left, and z the distance in front of the camera (negative behind it).
         public Vector3 WorldToScreenPoint(Vector3 position)

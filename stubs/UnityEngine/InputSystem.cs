@@ -4,7 +4,8 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Space, Enter, Tab, A, C, D, S, V, W, LeftShift, RightShift, LeftCtrl, NumpadEnter, Escape }
+    public enum Key { None, Space, Enter, Tab, A, C, D, S, V, W, LeftShift, RightShift, LeftCtrl, NumpadEnter, Escape, E, F1, F3,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9 }
 
     public class InputDevice { }
 
@@ -32,7 +33,7 @@ namespace UnityEngine.InputSystem
 
         readonly Dictionary<Key, KeyControl> _keys = new Dictionary<Key, KeyControl>();
 
-        internal KeyControl this[Key key] => _keys.TryGetValue(key, out var c) ? c : _keys[key] = new KeyControl();
+        public KeyControl this[Key key] => _keys.TryGetValue(key, out var c) ? c : _keys[key] = new KeyControl();
 
         public KeyControl wKey => this[Key.W];
         public KeyControl aKey => this[Key.A];

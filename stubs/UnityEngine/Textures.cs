@@ -29,6 +29,15 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, _pixels, _pixels.Length);
         public void SetPixels(Color[] colors) { for (int i = 0; i < _pixels.Length; i++) _pixels[i] = colors[i]; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        // Nothing is rendered, so what is read is blank.
+        public void ReadPixels(Rect source, int destX, int destY) { }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
     }
 
     public sealed class Texture2DArray : Texture

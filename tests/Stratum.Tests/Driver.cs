@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace Stratum.Tests
@@ -22,6 +24,7 @@ namespace Stratum.Tests
         public void Boot()
         {
             Host.Reset();
+            PlayerPrefs.SetInt("st_view", 2);   // below what the slider offers, so a world is quick to make
             Host.Boot();
             Host.Frame(1 / 60f);
         }
@@ -31,6 +34,38 @@ namespace Stratum.Tests
             Host.Reset();
             Environment.SetEnvironmentVariable("STRATUM_DATA", _old);
             if (Directory.Exists(_data)) Directory.Delete(_data, true);
+        }
+
+        public static T One<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsOfType<T>().Single();
+
+        public void Wait(float seconds)
+        {
+            for (float t = 0; t < seconds; t += 1 / 60f) Host.Frame(1 / 60f);
+        }
+
+        public void Press(Key key, float seconds = 0)
+        {
+            Host.Key(key, true);
+            Wait(Math.Max(seconds, 1 / 60f));
+            Host.Key(key, false);
+            Wait(1 / 60f);
+        }
+
+        // Until the loading screen is gone.
+        public void Loaded()
+        {
+            var clock = Stopwatch.StartNew();
+            while (Texts.Contains("Shaping the land") && clock.Elapsed.TotalSeconds < 60) Host.Frame(1 / 60f);
+        }
+
+        public void NewWorld()
+        {
+            Click("Play");
+            Click("New World");
+            Type("New World", "Home");
+            Type("random", "12345");   // flat sand at the spawn
+            Click("Create World");
+            Loaded();
         }
 
         static T[] Visible<T>() => UnityEngine.Object.FindObjectsOfType<Canvas>().SelectMany(c => c.GetComponentsInChildren<T>()).ToArray();

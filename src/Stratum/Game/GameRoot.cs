@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using Stratum.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -10,12 +14,23 @@ namespace Stratum.Game
     public sealed class GameRoot : MonoBehaviour
     {
         public static string[] DifficultyNames = { "Peaceful", "Easy", "Normal", "Hard" };
+        const float AutosaveEvery = 300f;
 
         Camera _cam;
         Menus _menus;
-        // The open world's parts, null on the title screens.
+        // The open world's parts; _world is null on the title screens.
+        WorldMeta _meta;
         VoxelWorld _world;
         Sky _sky;
+        Player _player;
+        LocalLink _link;
+        Creatures _creatures;
+        SignView _signs;
+        Interaction _hands;
+        Hud _hud;
+        WeatherFx _fx;
+        bool _loading;
+        float _autosave;
 
         [RuntimeInitializeOnLoadMethod]
         static void Boot() => new GameObject("Game").AddComponent<GameRoot>().Build();
@@ -29,15 +44,128 @@ namespace Stratum.Game
             _menus = Menus.Create_();
             _menus.ListWorlds = WorldStore.List;
             _menus.Create = (name, seed, creative, difficulty) => Play(WorldStore.Create(name, WorldStore.SeedFrom(seed), creative, difficulty));
+            _menus.Play = Play;
             _menus.Delete = WorldStore.Delete;
+            _menus.Resume = _menus.HideAll;
+            _menus.SaveAndQuit = () => { Save(); Leave(); _menus.ShowMain(); };
+            _menus.Respawn = () => { _player.Respawn(_hands.Bed is { } b ? new Vector3(b.x + .5f, b.y + 1, b.z + .5f) : Spawn); _menus.HideAll(); };
             _menus.Quit = Application.Quit;
             _menus.SettingsChanged = Apply;
             Apply();
             _menus.ShowMain();
         }
 
-        // Until worlds open, a new one waits in the list.
-        void Play(WorldMeta meta) => _menus.ShowWorlds();
+        Vector3 Spawn => new Vector3(_meta.sx, _meta.sy, _meta.sz);
+
+        // The world, made and joined; its player, pack, sky and weather as the meta left them. It shows once the
+        // ground round the player is made.
+        void Play(WorldMeta meta)
+        {
+            _meta = meta;
+            _menus.ShowLoading();
+            _world = VoxelWorld.Create(meta.seed, meta.Folder);
+            if (meta.sx == 0 && meta.sy == 0 && meta.sz == 0) { var (x, y, z) = _world.Gen.Spawn(); (meta.sx, meta.sy, meta.sz) = (x + .5f, y, z + .5f); }
+            _sky = Sky.Create();
+            _player = Player.Create(_world, _cam);
+            _world.Focus = _player.transform;
+            _link = new LocalLink(_world, _player, _sky, meta.Folder, meta.seed, meta.difficulty);
+            _creatures = Creatures.Create(_world, _cam.transform);
+            _signs = SignView.Create(_world);
+            _hands = Interaction.Create(_player, _creatures, _sky, _signs, _link);
+            _hud = Hud.Create(_player, _hands, _sky, _world);
+            _fx = WeatherFx.Create(_world, _sky, _cam.transform, _player);
+            _hands.Hud = _hud;
+            _hud.Link = _link;
+            _hud.CloseBoxed = _link.CloseBox;
+            _hud.SpawnPoint = () => Spawn;
+
+            var inv = _player.Inv;
+            _link.Mounted = _player.GetIn;
+            _link.SignChanged = _signs.Set;
+            _link.BoxOpened = _hud.OpenBox;
+            _link.BoxChanged = _hud.BoxChanged;
+            _link.Gave = (item, count, wear) =>
+            {
+                bool whole = wear > 0 || item.Contains('@');   // a worn or enchanted stack keeps its own slot
+                int free = Array.FindIndex(inv.Slots, 0, 36, s => s.Empty);
+                if (whole && free >= 0) inv.Slots[free] = new Stack(item, count) { Wear = wear };
+                else if (whole || inv.Add(item, count) > 0) _hud.Toast("Your pack is full");
+            };
+            _link.Hurt = (dmg, from, kind) => _player.Hit(dmg, from);
+            _link.Sleepers = (asleep, all) => { _hud.Sleeping(asleep > 0, all > 1 ? $"{asleep} of {all} asleep" : ""); if (asleep == 0) _player.Asleep = false; };
+            _link.MobSound = (kind, what, at) => Sfx.I.PlayAt(what, at);
+            _link.Said = text => _hud.AddChat(null, text);
+            _link.ShowSigns();
+
+            _player.Toast = _hud.Toast;
+            _player.Died = () =>
+            {
+                if (_hud.InventoryOpen) _hud.CloseInventory();
+                var at = Vector3Int.FloorToInt(_player.Feet);
+                bool carried = inv.Slots.Any(s => !s.Empty);
+                _link.Drop(_player.Feet, inv.Slots);
+                Array.Clear(inv.Slots);
+                _menus.ShowDeath();
+                _menus.SetDeathText(carried ? $"Everything you carried is in a satchel where you fell, at {at.x} {at.y} {at.z}." : "");
+            };
+            _player.LevelledUp = level => _hud.Toast($"Level {level}!");
+            _player.GotOut = _link.Park;
+            _player.Powered = _world.Signal.Powered;
+            _player.Difficulty = _link.Difficulty;
+            _player.Creative = meta.creative;
+
+            _player.Feet = meta.hasPlayer ? new Vector3(meta.px, meta.py, meta.pz) : Spawn;
+            (_player.Yaw, _player.Pitch, _player.Flying) = (meta.yaw, meta.pitch, meta.flying);
+            (_player.Health, _player.Food, _player.Saturation) = (meta.health, meta.food, meta.saturation);
+            (_player.XpLevel, _player.XpPoints, inv.Selected) = (meta.xpLevel, meta.xpPoints, meta.selected);
+            for (int i = 0; i < meta.slots.Count; i++)
+                inv.Slots[i] = new Stack(meta.slots[i].item, meta.slots[i].count) { Wear = meta.slots[i].wear };
+            (_sky.Time01, _sky.Day) = (meta.time, meta.day);
+            _sky.Weather = _link.Weather.State = meta.weather;
+            _link.Weather.Left = meta.weatherLeft;
+            if (meta.hasBed) _hands.Bed = new Vector3Int(meta.bx, meta.by, meta.bz);
+            _loading = true;
+            _autosave = AutosaveEvery;
+            Apply();
+        }
+
+        // Every field of the meta from the running game, then the world, the link and a picture.
+        void Save()
+        {
+            _player.GetOut();   // a ridden boat or cart is not in the sim: parked, it is saved with the rest
+            var m = _meta; var p = _player; var feet = p.Feet;
+            (m.hasPlayer, m.px, m.py, m.pz, m.yaw, m.pitch, m.flying) = (true, feet.x, feet.y, feet.z, p.Yaw, p.Pitch, p.Flying);
+            (m.health, m.food, m.saturation, m.xpLevel, m.xpPoints) = (p.Health, p.Food, p.Saturation, p.XpLevel, p.XpPoints);
+            m.selected = p.Inv.Selected;
+            m.slots = p.Inv.Slots.Select(s => new SlotSave { item = s.Item, count = s.Count, wear = s.Wear }).ToList();
+            (m.time, m.day, m.weather, m.weatherLeft) = (_sky.Time01, _sky.Day, _link.Weather.State, _link.Weather.Left);
+            var bed = _hands.Bed.GetValueOrDefault();
+            (m.hasBed, m.bx, m.by, m.bz) = (_hands.Bed.HasValue, bed.x, bed.y, bed.z);
+            m.lastPlayed = DateTime.UtcNow.Ticks;
+            WorldStore.Save(m);
+            _world.Save();
+            _link.Save();
+
+            var rt = new RenderTexture(320, 180, 24);
+            _cam.targetTexture = rt;
+            _cam.Render();
+            RenderTexture.active = rt;
+            var shot = new Texture2D(320, 180, TextureFormat.RGB24, false);
+            shot.ReadPixels(new Rect(0, 0, 320, 180), 0, 0);
+            _cam.targetTexture = null;
+            RenderTexture.active = null;
+            File.WriteAllBytes(Path.Combine(m.Folder, "thumb.jpg"), shot.EncodeToJPG());
+            Destroy(rt); Destroy(shot);
+        }
+
+        void Leave()
+        {
+            _cam.transform.SetParent(null);   // the camera outlives the player it rode with
+            foreach (var c in new Component[] { _world, _sky, _player, _creatures, _signs, _hands, _hud, _fx }) Destroy(c.gameObject);
+            _world = null; _sky = null;
+            Sfx.I.InGame = false;
+            Cursor.lockState = CursorLockMode.None;
+        }
 
         void Apply()
         {
@@ -55,7 +183,68 @@ namespace Stratum.Game
         void Update()
         {
             var kb = Keyboard.current;
-            if (kb != null && kb.escapeKey.wasPressedThisFrame && _menus.AnyOpen) _menus.Back();
+            bool esc = kb != null && kb.escapeKey.wasPressedThisFrame;
+            if (_world == null) { if (esc && _menus.AnyOpen) _menus.Back(); return; }
+            float dt = Time.deltaTime;
+            if (_loading)
+            {
+                float done = _world.Progress(_player.Feet, Mathf.Min(_world.ViewDistance, 3));
+                _menus.SetLoading(done, null);
+                if (done >= 1) { _loading = false; _menus.HideAll(); Sfx.I.InGame = true; }
+            }
+
+            // Loading, or paused offline, the world holds still.
+            bool still = _loading || _menus.PauseOpen;
+            _sky.Frozen = still;
+            _player.enabled = !still;
+            if (!still) _link.Tick(dt);
+            _creatures.Show(_link.Mobs, dt);
+            _meta.minutesPlayed += dt / 60;
+            if ((_autosave -= dt) < 0 && _player.Health > 0 && !_player.Riding.HasValue) { _autosave = AutosaveEvery; Save(); }
+
+            // Underwater, and how far under the ground (all of it 20 blocks down).
+            var eye = _player.EyePos;
+            int ex = Mathf.FloorToInt(eye.x), ey = Mathf.FloorToInt(eye.y), ez = Mathf.FloorToInt(eye.z);
+            _world.Top(ex, ez, out int top, out _);
+            float depth = Mathf.Clamp01((top - eye.y) / 20);
+            _sky.Underwater = _player.HeadInWater;
+            _sky.Deep = depth >= 1;
+            Sfx.I.Depth = depth;
+            Sfx.I.Daylight = _sky.DayFactor;
+            float glow = 0;
+            for (int i = 0; i < 125; i++)
+            {
+                int x = ex + i % 5 - 2, y = ey + i / 5 % 5 - 2, z = ez + i / 25 - 2;
+                if (_world.Get(x, y, z) == Blocks.Portal) glow = Mathf.Max(glow, 1 - Vector3.Distance(new Vector3(x + .5f, y + .5f, z + .5f), eye) / 3);
+            }
+            _hud.PortalGlow(glow);
+
+            bool typing = _hud.SignOpen || _hud.ChatOpen;
+            if (esc)
+            {
+                if (_hud.SignOpen) _hud.CloseSign();
+                else if (_hud.ChatOpen) _hud.CloseChat();
+                else if (_hud.InventoryOpen) _hud.CloseInventory();
+                else if (_menus.AnyOpen) _menus.Back();
+                else _menus.ShowPause();
+            }
+            else if (kb != null && kb[Key.E].wasPressedThisFrame && !typing && !_menus.AnyOpen)
+            {
+                if (_hud.InventoryOpen) _hud.CloseInventory();
+                else _hud.OpenInventory(null);
+            }
+            bool playing = !_menus.AnyOpen && !_hud.InventoryOpen && !typing;
+            if (playing && kb != null)
+            {
+                var inv = _player.Inv;
+                for (int i = 0; i < 9; i++) if (kb[Key.Digit1 + i].wasPressedThisFrame) inv.Selected = i;
+                float wheel = Mouse.current?.scroll.ReadValue().y ?? 0;
+                if (wheel != 0) inv.Selected = (inv.Selected + (wheel < 0 ? 1 : 8)) % 9;
+                if (kb[Key.F1].wasPressedThisFrame) _hud.Hidden = !_hud.Hidden;
+                if (kb[Key.F3].wasPressedThisFrame) _hud.ShowDebug = !_hud.ShowDebug;
+            }
+            _player.InputEnabled = playing;
+            Cursor.lockState = playing ? CursorLockMode.Locked : CursorLockMode.None;
         }
     }
 }
