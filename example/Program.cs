@@ -114,7 +114,7 @@ namespace Stratum.Example
 
         static void Print()
         {
-            var texts = InOrder(Visible<Text>().Where(t => t.text.Trim() != ""));
+            var texts = InOrder(Visible<Text>().Where(t => t.text.Trim() != "" && t.color.a > 0.02f));
             for (int i = 0; i < texts.Count;)
             {
                 float y = MathF.Round(Centre(texts[i]).y / 8);

@@ -55,7 +55,6 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        // A flat grey 8x8 baseline JPEG: there is no renderer here to take a picture with.
         // A flat grey 8x8 baseline JPEG (one DC-only block): there is no renderer here to take a picture with.
         static readonly byte[] Blank = Convert.FromHexString("FFD8FFDB004300" + new string('1', 128) + "FFC0000B080008000801011100"
             + "FFC400140001" + new string('0', 32) + "FFC400141001" + new string('0', 32) + "FFDA0008010100003F003FFFD9");
