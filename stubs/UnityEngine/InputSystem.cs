@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.Controls;
 namespace UnityEngine.InputSystem
 {
     public enum Key { None, Space, Enter, Tab, A, C, D, S, V, W, LeftShift, RightShift, LeftCtrl, NumpadEnter, Escape, E, F1, F3,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9 }
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, T, Slash }
 
     public class InputDevice { }
 

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Stratum.Core;
+using Stratum.Core.Net;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -10,6 +12,7 @@ namespace Stratum.Game
     /// <summary>
     /// The start. There are no scenes: this makes what the game always has (sound, textures, the camera and
     /// the menus), answers the menus, and applies the settings. A world, once open, runs its frame in Update.
+    /// Online the world is the server's: grown from its seed, with its link, the other players and their voices.
     /// </summary>
     public sealed class GameRoot : MonoBehaviour
     {
@@ -23,14 +26,21 @@ namespace Stratum.Game
         VoxelWorld _world;
         Sky _sky;
         Player _player;
-        LocalLink _link;
+        Link _link;
         Creatures _creatures;
         SignView _signs;
         Interaction _hands;
         Hud _hud;
         WeatherFx _fx;
-        bool _loading;
-        float _autosave;
+        bool _loading, _heard, _swing;
+        float _autosave, _moveIn;
+        // Online: the connection, where to, the others, and the server's edits waiting for their columns.
+        NetClient _net;
+        string _address;
+        Avatars _avatars;
+        VoiceChat _voice;
+        readonly Dictionary<Vector3Int, byte> _edits = new Dictionary<Vector3Int, byte>();
+        readonly List<MobState> _shown = new List<MobState>();
 
         [RuntimeInitializeOnLoadMethod]
         static void Boot() => new GameObject("Game").AddComponent<GameRoot>().Build();
@@ -47,10 +57,17 @@ namespace Stratum.Game
             _menus.Play = Play;
             _menus.Delete = WorldStore.Delete;
             _menus.Resume = _menus.HideAll;
-            _menus.SaveAndQuit = () => { Save(); Leave(); _menus.ShowMain(); };
+            _menus.SaveAndQuit = () => { if (_net == null) Save(); Leave(); _menus.ShowMain(); };
             _menus.Respawn = () => { _player.Respawn(_hands.Bed is { } b ? new Vector3(b.x + .5f, b.y + 1, b.z + .5f) : Spawn); _menus.HideAll(); };
             _menus.Quit = Application.Quit;
             _menus.SettingsChanged = Apply;
+            _menus.Join = (address, mode, name, secret, invite) =>
+            {
+                if (!NetClient.ParseAddress(address, out var host, out int port)) { _menus.ShowJoin("Type the server's address, like play.example.com:25600."); return; }
+                (_address, _net) = (address, new NetClient(host, port));
+                _net.Send(new Packet(Msg.Login).U8(mode).Str(name).Str(secret).Str(invite));
+            };
+            _menus.CancelJoin = Leave;
             Apply();
             _menus.ShowMain();
         }
@@ -68,7 +85,7 @@ namespace Stratum.Game
             _sky = Sky.Create();
             _player = Player.Create(_world, _cam);
             _world.Focus = _player.transform;
-            _link = new LocalLink(_world, _player, _sky, meta.Folder, meta.seed, meta.difficulty);
+            _link = _net == null ? new LocalLink(_world, _player, _sky, meta.Folder, meta.seed, meta.difficulty) : new RemoteLink(() => _net, meta.difficulty);
             _creatures = Creatures.Create(_world, _cam.transform);
             _signs = SignView.Create(_world);
             _hands = Interaction.Create(_player, _creatures, _sky, _signs, _link);
@@ -95,16 +112,14 @@ namespace Stratum.Game
             _link.Sleepers = (asleep, all) => { _hud.Sleeping(asleep > 0, all > 1 ? $"{asleep} of {all} asleep" : ""); if (asleep == 0) _player.Asleep = false; };
             _link.MobSound = (kind, what, at) => Sfx.I.PlayAt(what, at);
             _link.Said = text => _hud.AddChat(null, text);
-            _link.ShowSigns();
 
             _player.Toast = _hud.Toast;
             _player.Died = () =>
             {
                 if (_hud.InventoryOpen) _hud.CloseInventory();
                 var at = Vector3Int.FloorToInt(_player.Feet);
-                bool carried = inv.Slots.Any(s => !s.Empty);
-                _link.Drop(_player.Feet, inv.Slots);
-                Array.Clear(inv.Slots);
+                bool carried = _net == null && inv.Slots.Any(s => !s.Empty);   // online the pack stays with the player
+                if (carried) { _link.Drop(_player.Feet, inv.Slots); Array.Clear(inv.Slots); }
                 _menus.ShowDeath();
                 _menus.SetDeathText(carried ? $"Everything you carried is in a satchel where you fell, at {at.x} {at.y} {at.z}." : "");
             };
@@ -121,9 +136,25 @@ namespace Stratum.Game
             for (int i = 0; i < meta.slots.Count; i++)
                 inv.Slots[i] = new Stack(meta.slots[i].item, meta.slots[i].count) { Wear = meta.slots[i].wear };
             (_sky.Time01, _sky.Day) = (meta.time, meta.day);
-            _sky.Weather = _link.Weather.State = meta.weather;
-            _link.Weather.Left = meta.weatherLeft;
             if (meta.hasBed) _hands.Bed = new Vector3Int(meta.bx, meta.by, meta.bz);
+            if (_link is LocalLink local)
+            {
+                local.ShowSigns();
+                _sky.Weather = local.Weather.State = meta.weather;
+                local.Weather.Left = meta.weatherLeft;
+            }
+            else
+            {
+                // what the HUD asks of them may come in the frame they are let go
+                var (net, others) = (_net, _avatars = Avatars.Create(_world, _sky, _cam));
+                _voice = VoiceChat.Create(others, _cam.transform);
+                _voice.Send = frame => { var p = new Packet(Msg.Voice).U16(frame.Length); foreach (var b in frame) p.U8(b); net.Send(p); };
+                _voice.CanTalk = () => _player.InputEnabled;   // no menu, pack, chat or sign open
+                _hud.SendChat = text => net.Send(new Packet(Msg.Chat).Str(text));
+                _hud.OnlineInfo = () => $"Online at {_address}: {others.Count + 1} players   in {net.BytesIn / 1024} KB   out {net.BytesOut / 1024} KB";
+                _hud.Others = () => others.Ids.Select(id => { others.TryGet(id, out var at); return (others.NameOf(id), at); });
+                _world.Changed += (x, y, z, old, id) => { if (!_heard) net.Send(new Packet(Msg.Block).I32(x).I32(y).I32(z).U8(id)); };
+            }
             _loading = true;
             _autosave = AutosaveEvery;
             Apply();
@@ -138,7 +169,8 @@ namespace Stratum.Game
             (m.health, m.food, m.saturation, m.xpLevel, m.xpPoints) = (p.Health, p.Food, p.Saturation, p.XpLevel, p.XpPoints);
             m.selected = p.Inv.Selected;
             m.slots = p.Inv.Slots.Select(s => new SlotSave { item = s.Item, count = s.Count, wear = s.Wear }).ToList();
-            (m.time, m.day, m.weather, m.weatherLeft) = (_sky.Time01, _sky.Day, _link.Weather.State, _link.Weather.Left);
+            var weather = ((LocalLink)_link).Weather;
+            (m.time, m.day, m.weather, m.weatherLeft) = (_sky.Time01, _sky.Day, weather.State, weather.Left);
             var bed = _hands.Bed.GetValueOrDefault();
             (m.hasBed, m.bx, m.by, m.bz) = (_hands.Bed.HasValue, bed.x, bed.y, bed.z);
             m.lastPlayed = DateTime.UtcNow.Ticks;
@@ -160,9 +192,13 @@ namespace Stratum.Game
 
         void Leave()
         {
+            _net?.Dispose();
+            _net = null;
+            _edits.Clear();
+            if (_world == null) return;
             _cam.transform.SetParent(null);   // the camera outlives the player it rode with
-            foreach (var c in new Component[] { _world, _sky, _player, _creatures, _signs, _hands, _hud, _fx }) Destroy(c.gameObject);
-            _world = null; _sky = null;
+            foreach (var c in new Component[] { _world, _sky, _player, _creatures, _signs, _hands, _hud, _fx, _avatars, _voice }) if (c != null) Destroy(c.gameObject);
+            _world = null; _sky = null; _avatars = null; _voice = null;
             Sfx.I.InGame = false;
             Cursor.lockState = CursorLockMode.None;
         }
@@ -184,6 +220,7 @@ namespace Stratum.Game
         {
             var kb = Keyboard.current;
             bool esc = kb != null && kb.escapeKey.wasPressedThisFrame;
+            if (_net != null) Receive();
             if (_world == null) { if (esc && _menus.AnyOpen) _menus.Back(); return; }
             float dt = Time.deltaTime;
             if (_loading)
@@ -193,14 +230,26 @@ namespace Stratum.Game
                 if (done >= 1) { _loading = false; _menus.HideAll(); Sfx.I.InGame = true; }
             }
 
-            // Loading, or paused offline, the world holds still.
-            bool still = _loading || _menus.PauseOpen;
+            // Loading, or paused offline, the world holds still; a server's world goes on.
+            bool still = _loading || _net == null && _menus.PauseOpen;
             _sky.Frozen = still;
             _player.enabled = !still;
             if (!still) _link.Tick(dt);
-            _creatures.Show(_link.Mobs, dt);
+            _shown.Clear();
+            _shown.AddRange(_link.Mobs);
+            _avatars?.Rides(_shown);
+            _creatures.Show(_shown, dt);
             _meta.minutesPlayed += dt / 60;
-            if ((_autosave -= dt) < 0 && _player.Health > 0 && !_player.Riding.HasValue) { _autosave = AutosaveEvery; Save(); }
+            if (_net == null && (_autosave -= dt) < 0 && _player.Health > 0 && !_player.Riding.HasValue) { _autosave = AutosaveEvery; Save(); }
+            foreach (var (at, id) in _edits.Where(e => _world.IsReady(e.Key.x, e.Key.z)).ToList())
+            {
+                _edits.Remove(at);
+                _heard = true;
+                _world.Set(at.x, at.y, at.z, id);
+                _heard = false;
+            }
+            _swing |= _player.InputEnabled && Mouse.current?.leftButton.isPressed == true;
+            if (_net != null && (_moveIn -= dt) < 0) SendMove();
 
             // Underwater, and how far under the ground (all of it 20 blocks down).
             var eye = _player.EyePos;
@@ -226,7 +275,11 @@ namespace Stratum.Game
                 else if (_hud.ChatOpen) _hud.CloseChat();
                 else if (_hud.InventoryOpen) _hud.CloseInventory();
                 else if (_menus.AnyOpen) _menus.Back();
-                else _menus.ShowPause();
+                else
+                {
+                    _menus.ShowPause();
+                    _menus.SetOnline(_net != null, _net != null ? $"{_address}  ·  {_avatars.Count + 1} playing" : null);   // its button only takes a text while shown
+                }
             }
             else if (kb != null && kb[Key.E].wasPressedThisFrame && !typing && !_menus.AnyOpen)
             {
@@ -242,9 +295,71 @@ namespace Stratum.Game
                 if (wheel != 0) inv.Selected = (inv.Selected + (wheel < 0 ? 1 : 8)) % 9;
                 if (kb[Key.F1].wasPressedThisFrame) _hud.Hidden = !_hud.Hidden;
                 if (kb[Key.F3].wasPressedThisFrame) _hud.ShowDebug = !_hud.ShowDebug;
+                if (kb[Key.T].wasPressedThisFrame) _hud.OpenChat();
+                if (kb[Key.Slash].wasPressedThisFrame) _hud.OpenChat("/");
             }
             _player.InputEnabled = playing;
             Cursor.lockState = playing ? CursorLockMode.Locked : CursorLockMode.None;
+        }
+
+        // Where the player is, how it looks and what it does, several times a second.
+        void SendMove()
+        {
+            var p = _player;
+            var (feet, v) = (p.Feet, p.Velocity);
+            int flags = (_swing ? Wire.Flags.Swing : 0) | (v.x * v.x + v.z * v.z < .01f || p.Flying ? Wire.Flags.Still : 0) | (p.Sneaking ? Wire.Flags.Crouch : 0)
+                | (p.Riding == MobKind.Boat ? Wire.Flags.RidingBoat : p.Riding == MobKind.Minecart ? Wire.Flags.RidingPillar : 0);
+            _net.Send(new Packet(Msg.Move).F32(feet.x).F32(feet.y).F32(feet.z).F32(p.Yaw).F32(p.Pitch).U8((byte)flags));
+            (_moveIn, _swing) = (0.1f, false);
+        }
+
+        // What the server said since the last frame, each to its place. A refusal comes as a Bye before the
+        // connection closes, so its reason is read before the connection's own error.
+        void Receive()
+        {
+            if (_net.Connected == null) return;   // still connecting; once connected this starts its reading
+            for (Reader r; _net != null && (r = _net.Poll()) != null;)
+                switch ((Msg)r.U8())
+                {
+                    case Msg.Welcome:
+                        r.I32();
+                        string name = r.Str();
+                        _menus.JoinedAs(name);
+                        Logins.Remember(_address, name, r.Str());
+                        Play(new WorldMeta { seed = r.I32(), sx = r.I32() + .5f, sy = r.I32(), sz = r.I32() + .5f, difficulty = r.U8() });
+                        break;
+                    case Msg.Bye: Lost(r.Str()); break;
+                    case Msg.Joined: _avatars.Add(r.I32(), r.Str(), new Vector3(r.F32(), r.F32(), r.F32()), r.F32()); break;
+                    case Msg.Left: { int id = r.I32(); _avatars.Remove(id); _voice.Remove(id); break; }
+                    case Msg.Move: _avatars.Moved(r.I32(), new Vector3(r.F32(), r.F32(), r.F32()), r.F32(), r.F32(), r.U8()); break;
+                    case Msg.Chat: { string from = r.Str(); _hud.AddChat(from == "" ? null : from, r.Str()); break; }
+                    case Msg.Voice:
+                    {
+                        int id = r.I32();
+                        var frame = new byte[r.U16()];
+                        for (int i = 0; i < frame.Length; i++) frame[i] = r.U8();
+                        _voice.Heard(id, frame);
+                        break;
+                    }
+                    case Msg.Block: _edits[At(r)] = r.U8(); break;
+                    case Msg.SignChanged: _link.SignChanged(At(r), r.Str()); break;
+                    case Msg.BoxOpened: _link.BoxOpened(At(r), r.Stacks()); break;
+                    case Msg.BoxChanged: _link.BoxChanged(At(r), r.U8(), r.Slot()); break;
+                    case Msg.Mobs: ((RemoteLink)_link).Received(r); break;
+                    case Msg.Mounted: _link.Mounted((MobKind)r.U8(), new Vector3(r.F32(), r.F32(), r.F32()), r.F32()); break;
+                    case Msg.Sleepers: _link.Sleepers(r.U8(), r.U8()); break;
+                    case Msg.Gave: { var s = r.Slot(); _link.Gave(s.Item, s.Count, s.Wear); break; }
+                }
+            if (_net != null && !_net.Open) Lost(_net.Error);
+        }
+
+        static Vector3Int At(Reader r) => new Vector3Int(r.I32(), r.I32(), r.I32());
+
+        // Back to the join screen, saying why.
+        void Lost(string why)
+        {
+            Leave();
+            _menus.ShowJoin(why);
         }
     }
 }
