@@ -74,6 +74,20 @@ namespace Stratum.Tests
         }
 
         [Fact]
+        public void ACartOnARailIsAimedAtAboveTheRailAndGotInto()
+        {
+            var g = new Joined();
+            g.Link.Mounted += g.Player.GetIn;
+            g.World.Set(0, 200, 1, Blocks.Rail);
+            g.Link.Sim.Park(MobKind.Minecart, 0.5f, 200, 1.5f, 0);
+            g.Player.Feet = new Vector3(0.5f, 200, 0.6f);
+            g.Run(0.1f);
+            g.LookAt(0.5f, 200.5f, 1.5f);             // steeply down: into the rail's cell through its top, then the cart's
+            g.Press(1);
+            Assert.Equal(MobKind.Minecart, g.Player.Riding);
+        }
+
+        [Fact]
         public void FoodHeldLongEnoughIsEatenOneAtATime()
         {
             var g = new Joined();

@@ -94,7 +94,7 @@ namespace Stratum.Game
                 float top = hit.y + (def.Shape == Shape.Flat ? 0.2f : def.Shape == Shape.Low ? 0.5f : 1), y0 = o.y + d.y * dist;
                 if (def.Id != 0 && (fluids || def.Fluid == 0) && Mathf.Min(y0, o.y + d.y * next[a]) < top)
                 {
-                    if (y0 > top) face = Up;
+                    if (y0 > top) { face = Up; dist = (top - o.y) / d.y; }   // met on its top, past a creature above it
                     return true;
                 }
                 at[a] += step[a]; dist = next[a]; next[a] += each[a];
