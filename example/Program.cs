@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -125,10 +126,12 @@ namespace Stratum.Example
             Console.WriteLine();
         }
 
-        // Buttons and slots read [like this], input fields {like this}.
+        // Buttons and slots read [like this], input fields {like this}; rich text is read as it shows, without its tags.
+        static readonly Regex Tag = new("</?(b|i|size|color|material|quad)(=[^>]*)?>");
+
         static string Show(Text t)
         {
-            string s = t.text.Replace("\n", " / ");
+            string s = (t.supportRichText ? Tag.Replace(t.text, "") : t.text).Replace("\n", " / ");
             for (var p = t.transform.parent; p != null; p = p.parent)
                 if (p.GetComponent<InputField>() != null) return "{" + s + "}";
                 else if (p.GetComponent<IPointerClickHandler>() != null) return "[" + s + "]";
