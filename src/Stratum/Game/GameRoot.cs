@@ -111,7 +111,7 @@ namespace Stratum.Game
             _link.Hurt = (dmg, from, kind) => _player.Hit(dmg, from);
             _link.Sleepers = (asleep, all) => { _hud.Sleeping(asleep > 0, all > 1 ? $"{asleep} of {all} asleep" : ""); if (asleep == 0) _player.Asleep = false; };
             _link.MobSound = (kind, what, at) => Sfx.I.PlayAt(what, at);
-            _link.Said = text => _hud.AddChat(null, text);
+            _link.Said = _hud.Toast;   // offline there is no chat to show it in
 
             _player.Toast = _hud.Toast;
             _player.Died = () =>
@@ -239,7 +239,7 @@ namespace Stratum.Game
             _shown.AddRange(_link.Mobs);
             _avatars?.Rides(_shown);
             _creatures.Show(_shown, dt);
-            _meta.minutesPlayed += dt / 60;
+            if (!still) _meta.minutesPlayed += dt / 60;
             if (_net == null && (_autosave -= dt) < 0 && _player.Health > 0 && !_player.Riding.HasValue) { _autosave = AutosaveEvery; Save(); }
             foreach (var (at, id) in _edits.Where(e => _world.IsReady(e.Key.x, e.Key.z)).ToList())
             {
