@@ -180,7 +180,7 @@ namespace Stratum.Core
                         Id = (byte)(id + k), BaseId = (byte)(fam.Length > 1 ? int.Parse(fam[1]) : id), Facing = k, Key = f[1],
                         Name = Title(f[1]), Item = k == 0 && !flags.Contains('i') ? f[1] : null,
                         Top = t[0], Side = t[t.Length > 1 ? 1 : 0], Bottom = t[t.Length > 2 ? 2 : 0], Front = t[t.Length > 3 ? 3 : t.Length > 1 ? 1 : 0],
-                        Hardness = float.Parse(f[3], System.Globalization.CultureInfo.InvariantCulture),
+                        Hardness = Num(f[3]),
                         Tool = (Tool)("pashx".IndexOf(f[4][0]) + 1), Tier = f[4].Length > 1 ? f[4][1] - '0' : 0,
                         Sound = Enum.Parse<Sound>(f[5]),
                         Drop = drop == "-" ? null : drop == "=" ? f[1] : drop,
@@ -197,6 +197,8 @@ namespace Stratum.Core
 
         internal static string Title(string key) =>
             string.Join(" ", Array.ConvertAll(key.Split('_'), w => char.ToUpperInvariant(w[0]) + w.Substring(1)));
+
+        internal static float Num(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
         public static BlockDef Get(byte id) => _defs[id];
         public static bool IsWater(byte id) => _defs[id].Fluid == FluidKind.Water;

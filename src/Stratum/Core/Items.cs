@@ -103,9 +103,9 @@ namespace Stratum.Core
                     {
                         case 's': d.MaxStack = int.Parse(t[1..]); break;
                         case 'd': d.Durability = int.Parse(t[1..]); break;
-                        case '!': d.Damage = Num(t[1..]); break;
+                        case '!': d.Damage = Blocks.Num(t[1..]); break;
                         case '>': d.Block = places[t[1..]]; break;
-                        case 'f': d.Food = Num(t[1..].Split('/')[0]); d.Saturation = Num(t.Split('/')[1]); break;
+                        case 'f': d.Food = Blocks.Num(t[1..].Split('/')[0]); d.Saturation = Blocks.Num(t.Split('/')[1]); break;
                         default: d.Tool = Enum.Parse<Tool>(t); break;
                     }
                 Add(d);
@@ -135,7 +135,6 @@ namespace Stratum.Core
             }
         }
 
-        static float Num(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
         internal static (string, int) Part(string s) => s.Contains('*') ? (s.Split('*')[0], int.Parse(s.Split('*')[1])) : (s, 1);
         static void Add(ItemDef d) { _defs[d.Id] = d; _order.Add(d); }
 

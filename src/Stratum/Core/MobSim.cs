@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -48,7 +47,7 @@ namespace Stratum.Core
         static MobDef Parse(string line)
         {
             var f = line.Split(' ');
-            float N(int i) => float.Parse(f[i], CultureInfo.InvariantCulture);
+            float N(int i) => Blocks.Num(f[i]);
             return new MobDef
             {
                 Name = Regex.Replace(f[0], "(?<=[a-z])(?=[A-Z])", " "), HalfW = N(1), Height = N(2), Speed = N(3), Health = N(4), Damage = N(5),
@@ -172,8 +171,7 @@ namespace Stratum.Core
                 : n < 4 && b == Biome.Desert && !_mobs.Exists(m => m.Kind == MobKind.Wormling) ? MobKind.Wormling
                 : n < 40 ? MobKind.Ghoul : n < 70 ? MobKind.BoneArcher : MobKind.Crawler;
             if (ground != Blocks.Grass && ground != Blocks.SnowyGrass) return null;
-            bool cold = b == Biome.Glacier || b == Biome.Tundra || b == Biome.Taiga;
-            return cold ? (n < 60 ? MobKind.Sheep : MobKind.Cow) : (MobKind)(n % 4);
+            return WorldGen.Cold(b) ? (n < 60 ? MobKind.Sheep : MobKind.Cow) : (MobKind)(n % 4);
         }
 
         // --- living ---

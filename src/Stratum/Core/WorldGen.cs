@@ -70,7 +70,7 @@ namespace Stratum.Core
 
         public Biome BiomeAt(int x, int z) => Land(x, z).b;
 
-        static bool Cold(Biome b) => b == Biome.Glacier || b == Biome.Tundra || b == Biome.Taiga;
+        internal static bool Cold(Biome b) => b == Biome.Glacier || b == Biome.Tundra || b == Biome.Taiga;
 
         // ---- one column
         // id, veins per column, lowest and highest y, blocks per vein; in the crimson layer for the last two
