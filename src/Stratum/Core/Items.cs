@@ -93,7 +93,7 @@ namespace Stratum.Core
             var places = new Dictionary<string, byte>();
             for (int i = 255; i > 0; i--) places[Blocks.Get((byte)i).Key] = (byte)i;   // lowest id of each key wins
             for (int i = 1; i < 256; i++)
-                if (Blocks.Get((byte)i) is { Item: { } key } b && b.Id == i) Add(new ItemDef { Id = key, Name = b.Name, Block = (byte)i });
+                if (Blocks.Get((byte)i) is { Item: { } key } b) Add(new ItemDef { Id = key, Name = b.Name, Block = (byte)i });
             foreach (var line in Table)
             {
                 var f = line.Split(' ');

@@ -136,7 +136,7 @@ namespace Stratum.Core
                 {
                     var m = Add(MobKind.Villager, vx + 0.5f, vy, vz + 0.5f, Rnd(0, 360));
                     m.HomeX = v.x; m.HomeZ = v.z;
-                    m.More = (byte)((uint)(Seed + v.x * 7919 + v.z * 104729 + n) % 5 << 4);   // a village's jobs follow its world
+                    m.More = (byte)((uint)(Seed + v.x * 7919 + v.z * 104729 + n) % Trades.Jobs.Length << 4);   // a village's jobs follow its world
                 }
             }
             float a = Rnd(0, MathF.PI * 2), dist = Rnd(20, 56);

@@ -16,7 +16,7 @@ namespace Stratum.Core
 
         readonly Func<int, int, int, byte> _get;
         readonly Action<int, int, int, byte> _set;
-        HashSet<(int, int, int)> _active = new HashSet<(int, int, int)>(), _next = new HashSet<(int, int, int)>();
+        HashSet<(int, int, int)> _active = new(), _next = new();
         float _time;
 
         public Signal(Func<int, int, int, byte> get, Action<int, int, int, byte> set) { _get = get; _set = set; }
@@ -77,7 +77,7 @@ namespace Stratum.Core
             byte b = _get(x, y, z);
             if (b == Blocks.LeverOn) return true;
             if (b == Blocks.RedTorch) return ty != y - 1;              // not the block it stands on
-            if (b >= Blocks.RepeaterOn && b < Blocks.RepeaterOn + 4) { int f = b - Blocks.RepeaterOn; return tx == x + FX[f] && tz == z + FZ[f] && ty == y; }
+            if (b >= Blocks.RepeaterOn && b < Blocks.RepeaterOn + 4) return Points(b, x, y, z, tx, ty, tz);
             if (b == Blocks.RedDustOn) return !forDust;
             var d = Blocks.Get(b);
             if (!d.Solid || !d.Opaque || Part(b)) return false;
@@ -88,11 +88,15 @@ namespace Stratum.Core
                 if (nx == tx && ny == ty && nz == tz) continue;
                 byte n = _get(nx, ny, nz);
                 if (n == Blocks.LeverOn || n == Blocks.RedTorch && i == 3) return true;
-                if (n >= Blocks.RepeaterOn && n < Blocks.RepeaterOn + 4 && nx + FX[n - Blocks.RepeaterOn] == x && nz + FZ[n - Blocks.RepeaterOn] == z && ny == y) return true;
+                if (Points(n, nx, ny, nz, x, y, z)) return true;
                 if (n == Blocks.RedDustOn) weak = true;
             }
             return weak && !forDust;
         }
+
+        // Is b at x,y,z a lit repeater whose front is tx,ty,tz?
+        static bool Points(byte b, int x, int y, int z, int tx, int ty, int tz) =>
+            b >= Blocks.RepeaterOn && b < Blocks.RepeaterOn + 4 && tx == x + FX[b - Blocks.RepeaterOn] && tz == z + FZ[b - Blocks.RepeaterOn] && ty == y;
 
         // A run of dust, found whole, lit from what drives it, weaker by one a block.
         void Wire(int x0, int y0, int z0, HashSet<(int, int, int)> done)

@@ -49,13 +49,11 @@ namespace Stratum.Core
         }
 
         // ---- the land: one height and one biome per column
-        float Temp(int x, int z) => Fbm(4, x / 900f, z / 900f, 2);
-
         public (int h, Biome b) Land(int x, int z)
         {
             float cont = Fbm(1, x / 700f, z / 700f, 3) + 0.12f, hills = Fbm(2, x / 90f, z / 90f, 3);
             float mnt = MathF.Max(0, Fbm(3, x / 320f, z / 320f, 3) - 0.2f);
-            float t = Temp(x, z), wet = Fbm(5, x / 600f, z / 600f, 2);
+            float t = Fbm(4, x / 900f, z / 900f, 2), wet = Fbm(5, x / 600f, z / 600f, 2);
             float h = Sea + 2 + cont * 40 + hills * 8 * (0.4f + MathF.Max(0, cont) * 2) + mnt * mnt * 300;
             Biome b = h < Sea - 1 ? Biome.Ocean
                 : t < -0.36f ? Biome.Glacier : t < -0.27f ? Biome.Tundra
@@ -281,8 +279,7 @@ namespace Stratum.Core
             (int x, int z)? best = null; long bd = (long)radius * radius;
             for (int rx = (x - radius) >> 8; rx <= (x + radius) >> 8; rx++)
                 for (int rz = (z - radius) >> 8; rz <= (z + radius) >> 8; rz++)
-                    if (In(rx, rz) is { } v && (long)(v.x - x) * (v.x - x) + (long)(v.z - z) * (v.z - z) <= bd)
-                    { bd = (long)(v.x - x) * (v.x - x) + (long)(v.z - z) * (v.z - z); best = v; }
+                    if (In(rx, rz) is { } v && (long)(v.x - x) * (v.x - x) + (long)(v.z - z) * (v.z - z) is var d && d <= bd) { bd = d; best = v; }
             return best;
         }
 
@@ -306,7 +303,7 @@ namespace Stratum.Core
             {
                 float a = (i + _gen.Rand(45, vx, i, vz) * 0.5f) * MathF.PI * 2 / n;
                 int hx = vx + (int)(MathF.Cos(a) * 13), hz = vz + (int)(MathF.Sin(a) * 13), hy = ground(hx, hz);
-                // the door looks toward the field: the side of the house nearest it
+                // the door looks toward the field: the side of the house nearest it, numbered as Rails numbers sides
                 int side = Math.Abs(vx - hx) > Math.Abs(vz - hz) ? (vx > hx ? 1 : 3) : (vz > hz ? 0 : 2);
                 for (int dx = -2; dx <= 2; dx++)
                     for (int dz = -2; dz <= 2; dz++)
@@ -318,9 +315,9 @@ namespace Stratum.Core
                             put(x, y, z, y == hy + 4 ? wall : y > hy + 4 || !edge ? Blocks.Air
                                 : corner ? Blocks.OakLog : y == hy + 2 && (dx == 0 || dz == 0) ? Blocks.Glass : wall);
                     }
-                int ddx = side == 1 ? 2 : side == 3 ? -2 : 0, ddz = side == 0 ? 2 : side == 2 ? -2 : 0;
+                int ddx = 2 * Rails.DX[side], ddz = 2 * Rails.DZ[side];
                 // a door's front looks toward -z turned by its facing; this one looks out of the house
-                int facing = side == 0 ? 2 : side == 1 ? 3 : side == 2 ? 0 : 1;
+                int facing = (side + 2) & 3;
                 put(hx + ddx, hy + 1, hz + ddz, (byte)(Blocks.Door + facing));
                 put(hx + ddx, hy + 2, hz + ddz, (byte)(Blocks.DoorTop + facing));
                 put(hx - ddx / 2 + (ddz != 0 ? 1 : 0), hy + 1, hz - ddz / 2 + (ddx != 0 ? 1 : 0), Blocks.Torch);
