@@ -26,7 +26,6 @@ namespace Stratum.Game
             v.Back = back; v._size = size;
             v._icon = UIKit.Icon(back.transform, null);
             UIKit.Fill(v._icon.rectTransform, size * 0.14f);
-            v._icon.raycastTarget = false;
             v._wear = UIKit.Panel(back.transform, "Wear", UIKit.Good, UIKit.White);
             v._wear.raycastTarget = false;
             v._count = UIKit.Shadowed(UIKit.Label(back.transform, "", (int)(size * 0.3f), Color.white, TextAnchor.LowerRight, FontStyle.Bold), 2);
