@@ -10,8 +10,6 @@ namespace Stratum.Server
 {
     sealed class Accounts
     {
-        public const byte ModeLogin = 0, ModeCreate = 1, ModeToken = 2;   // as Menus sends them
-
         sealed class Account { public string Name, Salt, Hash, Token; }
 
         readonly Dictionary<string, Account> _all = new(StringComparer.OrdinalIgnoreCase);   // "Ann" and "ann" are one name
@@ -32,7 +30,7 @@ namespace Stratum.Server
         /// <summary>The name as the account has it and its token, or why not (why is null when the login holds).</summary>
         public (string why, string name, string token) Check(byte mode, string name, string secret, string invite, string wanted)
         {
-            if (mode == ModeCreate)
+            if (mode == Menus.ModeCreate)
             {
                 if (!Net.ValidName(name) || name.Length < 3) return ("Usernames are 3-16 letters, numbers, spaces, - or _.", null, null);
                 if (secret.Length < 6) return ("Passwords need at least 6 characters.", null, null);
@@ -44,8 +42,8 @@ namespace Stratum.Server
                 return (null, n.Name, n.Token);
             }
             if (!_all.TryGetValue(name, out var a)) return ("No account by that name here. Create one first.", null, null);
-            if (mode == ModeToken && secret != a.Token) return ("This computer's remembered login no longer works. Type your password.", null, null);
-            if (mode != ModeToken && Hash(a.Salt, secret) != a.Hash) return ("Wrong password.", null, null);
+            if (mode == Menus.ModeToken && secret != a.Token) return ("This computer's remembered login no longer works. Type your password.", null, null);
+            if (mode != Menus.ModeToken && Hash(a.Salt, secret) != a.Hash) return ("Wrong password.", null, null);
             return (null, a.Name, a.Token);
         }
     }
