@@ -68,8 +68,8 @@ namespace Stratum.Game
         static int Level(ItemDef d, char kind) => d?.Enchants?.GetValueOrDefault(kind) ?? 0;
         static bool Soft(byte b) => b == Blocks.Air || b == Blocks.TallGrass || b == Blocks.Fern || Blocks.Get(b).Fluid != 0;
         static Vector3Int Side(int s) => new Vector3Int(Rails.DX[s], 0, Rails.DZ[s]);
-        // Where a front looks: toward -z turned by its facing's quarter turns about y.
-        static Vector3Int Front(int f) => new Vector3Int(f == 1 ? -1 : f == 3 ? 1 : 0, 0, f == 0 ? -1 : f == 2 ? 1 : 0);
+        // Where a front looks: toward -z turned by its facing, the side across from the facing's.
+        static Vector3Int Front(int f) => Side((f + 2) & 3);
 
         // The first block a ray meets within reach and the face it comes in by; air, and water and lava unless
         // asked for, let it through.

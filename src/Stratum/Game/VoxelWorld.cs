@@ -310,7 +310,6 @@ namespace Stratum.Game
         static readonly Vector3[] FA = { Vector3.forward, Vector3.back, Vector3.right, Vector3.forward, Vector3.left, Vector3.right };
         static readonly Vector3[] FB = { Vector3.up, Vector3.up, Vector3.forward, Vector3.right, Vector3.up, Vector3.up };
         static readonly int[] FrontFace = { 5, 1, 4, 0 };          // a front looks toward -z turned by its facing
-        static readonly int[] FX = { 0, -1, 0, 1 }, FZ = { -1, 0, 1, 0 };
         static readonly Vector2[] UV = { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0) };
 
         static void Quad(Vector3 p, Vector3 a, Vector3 b, Vector3 n, Tex tex, int turn = 0, bool both = false)
@@ -361,9 +360,9 @@ namespace Stratum.Game
                             case Shape.Thin: case Shape.Sign:
                                 // a panel against the wall behind it, or a board across the middle
                                 float back = d.Shape == Shape.Thin ? 0.4f : 0f;
-                                int fc = d.Facing & 3;
-                                if (FX[fc] == 0) Quad(p + new Vector3(0, 0, 0.5f - FZ[fc] * back), Vector3.right, Vector3.up, Vector3.back, d.Side, 0, true);
-                                else Quad(p + new Vector3(0.5f - FX[fc] * back, 0, 0), Vector3.forward, Vector3.up, Vector3.right, d.Side, 0, true);
+                                int fc = (d.Facing + 2) & 3;     // the side its front looks out of
+                                if (Rails.DX[fc] == 0) Quad(p + new Vector3(0, 0, 0.5f - Rails.DZ[fc] * back), Vector3.right, Vector3.up, Vector3.back, d.Side, 0, true);
+                                else Quad(p + new Vector3(0.5f - Rails.DX[fc] * back, 0, 0), Vector3.forward, Vector3.up, Vector3.right, d.Side, 0, true);
                                 break;
                             case Shape.Pane:
                                 Quad(p + new Vector3(0, 0, 0.5f), Vector3.right, Vector3.up, Vector3.back, d.Side, 0, true);
