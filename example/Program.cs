@@ -153,11 +153,13 @@ namespace Stratum.Example
             int n = 1, hash = target.LastIndexOf('#');
             if (hash > 0 && int.TryParse(target[(hash + 1)..], out n)) target = target[..hash].Trim();
             words ??= c => c.GetComponentsInChildren<Text>().Where(t => t.enabled).Select(t => t.text);
-            var ways = new Func<Component, bool>[] {
+            var ways = new Func<Component, bool>[]
+            {
                 c => words(c).Any(w => w.Equals(target, StringComparison.OrdinalIgnoreCase)),
                 c => ("/" + Path(c)).EndsWith("/" + target, StringComparison.OrdinalIgnoreCase),
                 c => words(c).Any(w => w.StartsWith(target, StringComparison.OrdinalIgnoreCase)),
-                c => words(c).Any(w => w.Contains(target, StringComparison.OrdinalIgnoreCase)) };
+                c => words(c).Any(w => w.Contains(target, StringComparison.OrdinalIgnoreCase)),
+            };
             foreach (var way in ways)
                 if (xs.Where(way).ElementAtOrDefault(n - 1) is Component c) return c;
             return null;
