@@ -12,10 +12,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         static readonly List<Object> _doomed = new List<Object>();
-        static Vector2 _move, _scroll;
-
-        // Per-frame work of other parts of the stand-in: after the Updates, before the destroys.
-        public static event Action AfterUpdate;
+        static Vector2 _move;
 
         // Set when the game calls Application.Quit.
         public static bool QuitAsked { get; internal set; }
@@ -38,14 +35,12 @@ namespace UnityEngine
             var mouse = Mouse.current;
             mouse.Edges();
             mouse.delta.Value = _move;
-            mouse.scroll.Value = _scroll;
-            _move = _scroll = Vector2.zero;
+            _move = Vector2.zero;
 
             // behaviours added during this frame's Updates start on the next frame
             var live = Objects.ToArray().SelectMany(g => g._comps).OfType<MonoBehaviour>().ToArray();
             foreach (var b in live) if (b.Live && !b._started) { b._started = true; MonoBehaviour.Send(b, "Start"); }
             foreach (var b in live) if (b.Live) MonoBehaviour.Send(b, "Update");
-            AfterUpdate?.Invoke();
             Flush();
             foreach (var l in Object.FindObjectsOfType<UI.LayoutGroup>()) if (l.enabled) l.Lay();
         }
@@ -58,7 +53,7 @@ namespace UnityEngine
             Time.Zero();
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
-            _move = _scroll = Vector2.zero;
+            _move = Vector2.zero;
             Cursor.lockState = CursorLockMode.None;
             QuitAsked = false;
             PlayerPrefs.Forget();
@@ -80,8 +75,6 @@ namespace UnityEngine
         }
 
         public static void MouseMove(Vector2 delta) => _move += delta;
-        public static void MouseAt(Vector2 screenPos) => Mouse.current.position.Value = screenPos;
-        public static void Scroll(float y) => _scroll += new Vector2(0f, y);
 
         internal static void Doom(Object o) => _doomed.Add(o);
 
@@ -114,7 +107,6 @@ namespace UnityEngine
                 return;
             }
             o._destroyed = true;
-            o.OnDestroyed();
         }
 
         static void End(Component c)
@@ -125,7 +117,6 @@ namespace UnityEngine
                 MonoBehaviour.Send(m, "OnDestroy");
             }
             c._destroyed = true;
-            c.OnDestroyed();
         }
     }
 }

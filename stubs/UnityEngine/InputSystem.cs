@@ -4,21 +4,15 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Space, Enter, Tab, A, C, D, S, V, W, LeftShift, RightShift, LeftCtrl, NumpadEnter, Escape, E, F1, F3,
+    public enum Key { Space, Enter, Tab, A, C, D, S, V, W, LeftShift, RightShift, LeftCtrl, NumpadEnter, Escape, E, F1, F3,
         Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, T, Slash }
 
-    public class InputDevice { }
-
-    public class Pointer : InputDevice
-    {
-        public Vector2Control position { get; } = new Vector2Control();
-        public Vector2Control delta { get; } = new Vector2Control();
-    }
-
-    public class Mouse : Pointer
+    public class Mouse
     {
         public static Mouse current { get; internal set; } = new Mouse();
 
+        public Vector2Control position { get; } = new Vector2Control();
+        public Vector2Control delta { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
         public ButtonControl middleButton { get; } = new ButtonControl();
@@ -27,7 +21,7 @@ namespace UnityEngine.InputSystem
         internal void Edges() { leftButton.Edge(); rightButton.Edge(); middleButton.Edge(); }
     }
 
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         public static Keyboard current { get; internal set; } = new Keyboard();
 

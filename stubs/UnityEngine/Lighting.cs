@@ -2,7 +2,7 @@
 namespace UnityEngine
 {
     public enum LightType { Directional = 1 }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { Soft = 2 }
     public enum FogMode { Linear = 1 }
 
     public sealed class Light : Behaviour

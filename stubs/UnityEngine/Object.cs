@@ -21,9 +21,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Host.Objects.Where(g => g.activeInHierarchy).SelectMany(g => g._comps).OfType<T>().ToArray();
 
-        // Called once when the object is destroyed, for stand-ins that hold something to let go of.
-        protected internal virtual void OnDestroyed() { }
-
         public static bool operator ==(Object a, Object b) =>
             a is null ? b is null || b._destroyed : b is null ? a._destroyed : ReferenceEquals(a, b);
 

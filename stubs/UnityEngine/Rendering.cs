@@ -9,7 +9,7 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage { Off }
     public enum ReflectionProbeUsage { Off }
     public enum AmbientMode { Flat = 3 }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum IndexFormat { UInt32 = 1 }
 
     public class Volume : MonoBehaviour
     {
