@@ -9,7 +9,6 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public virtual bool IsInteractable() => interactable;
         public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
         public virtual void OnSelect(BaseEventData eventData) { }
         public virtual void OnDeselect(BaseEventData eventData) { }
@@ -23,17 +22,16 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) onClick.Invoke();
+            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && interactable) onClick.Invoke();
         }
     }
 
     // Host: type by setting text (it fires onValueChanged, as Unity's does); focus follows the EventSystem's selection.
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum ContentType { Password = 7 }
+        public enum LineType { SingleLine, MultiLineNewline = 2 }
         public class OnChangeEvent : UnityEvent<string> { }
-        public class EndEditEvent : UnityEvent<string> { }
 
         string _text = "";
         Text _textComponent;
@@ -41,7 +39,6 @@ namespace UnityEngine.UI
         bool _focused;
 
         public OnChangeEvent onValueChanged { get; set; } = new();
-        public EndEditEvent onEndEdit { get; set; } = new();
         public Graphic placeholder { get; set; }
         public Text textComponent { get => _textComponent; set { _textComponent = value; UpdateLabel(); } }
         public ContentType contentType { get => _contentType; set { _contentType = value; UpdateLabel(); } }
@@ -66,17 +63,12 @@ namespace UnityEngine.UI
 
         public void ActivateInputField()
         {
-            if (_focused || !IsActive() || !IsInteractable()) return;
+            if (_focused || !IsActive() || !interactable) return;
             _focused = true;
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
-        public void DeactivateInputField()
-        {
-            if (!_focused) return;
-            _focused = false;
-            onEndEdit.Invoke(_text);
-        }
+        public void DeactivateInputField() => _focused = false;
 
         public void MoveTextEnd(bool shift) { }
         public override void OnSelect(BaseEventData eventData) => ActivateInputField();
@@ -119,13 +111,11 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Clamped = 2 }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public float scrollSensitivity { get; set; } = 1;
-        public float verticalNormalizedPosition { get; set; }
     }
 }

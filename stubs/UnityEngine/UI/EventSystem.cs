@@ -16,14 +16,13 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current => _systems.Count > 0 ? _systems[0] : null;
         public GameObject currentSelectedGameObject { get; private set; }
-        // Host: the object under the pointer, if any (nothing is raycast here).
-        public GameObject pointerOver { get; set; }
 
         void OnEnable() => _systems.Add(this);
         void OnDisable() => _systems.Remove(this);
         void OnDestroy() => _systems.Remove(this);
 
-        public bool IsPointerOverGameObject() => pointerOver != null && pointerOver.activeInHierarchy;
+        // Nothing is raycast here, so the pointer is over no UI.
+        public bool IsPointerOverGameObject() => false;
 
         // As Unity: the old selection is told it lost it, then the new one that it has it.
         public void SetSelectedGameObject(GameObject selected)
@@ -48,14 +47,12 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left, Right }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
     }
 
-    public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
 }

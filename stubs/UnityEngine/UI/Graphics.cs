@@ -13,21 +13,19 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public abstract class MaskableGraphic : Graphic { }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
     }
 
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture { get; set; }
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         static readonly Regex Tag = new("</?(b|i|size|color|material|quad)(=[^>]*)?>");
         string _text = "";

@@ -7,7 +7,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
@@ -27,8 +27,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
+        public enum FitMode { PreferredSize = 2 }
         public FitMode verticalFit { get; set; }
     }
 
@@ -36,7 +35,6 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
 
         // The Host lays out after each frame's destroys, as Unity does before it draws.
         internal abstract void Lay();
@@ -48,8 +46,6 @@ namespace UnityEngine.UI
             return kids;
         }
 
-        protected float Inner => ((RectTransform)transform).rect.width - padding.left - padding.right;
-
         // Hung from the parent's top left corner, x and y measured inward from it.
         protected static void Put(RectTransform c, float x, float y, float w, float h)
         {
@@ -59,24 +55,20 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public class VerticalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
-        public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-    }
 
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
         internal override void Lay()
         {
-            float y = padding.top;
+            float y = padding.top, inner = ((RectTransform)transform).rect.width - padding.left - padding.right;
             foreach (var c in Children())
             {
                 var r = c.rect;
-                Put(c, padding.left, y, childControlWidth ? Inner : r.width, r.height);
+                Put(c, padding.left, y, childControlWidth ? inner : r.width, r.height);
                 y += r.height + spacing;
             }
         }
@@ -84,18 +76,18 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { FixedColumnCount = 1 }
         public Vector2 cellSize { get; set; } = new Vector2(100, 100);
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
         public int constraintCount { get; set; } = 2;
 
+        // The game's one grid is given a fixed column count.
         internal override void Lay()
         {
             var kids = Children();
-            int cols = constraint == Constraint.FixedColumnCount ? constraintCount : System.Math.Max(1, (int)((Inner + spacing.x) / (cellSize.x + spacing.x)));
             for (int i = 0; i < kids.Count; i++)
-                Put(kids[i], padding.left + i % cols * (cellSize.x + spacing.x), padding.top + i / cols * (cellSize.y + spacing.y), cellSize.x, cellSize.y);
+                Put(kids[i], padding.left + i % constraintCount * (cellSize.x + spacing.x), padding.top + i / constraintCount * (cellSize.y + spacing.y), cellSize.x, cellSize.y);
         }
     }
 }
