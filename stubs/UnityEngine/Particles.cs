@@ -42,58 +42,44 @@ namespace UnityEngine
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
-        // The modules are handles onto these, as in Unity: what is set on a copy is set on the system.
-        bool _loop = true, _playOnAwake = true, _emission = true, _colorOverLifetime, _sizeOverLifetime;
-        int _maxParticles = 1000;
-        ParticleSystemSimulationSpace _simulationSpace;
-        MinMaxGradient _startColor, _lifetimeColor;
-        MinMaxCurve _startSize = 1f, _gravityModifier, _startLifetime = 5f, _startSpeed = 5f, _lifetimeSize = 1f;
-
-        public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
+        // Unity's modules are handles onto the system; here each is one object the system keeps, so what is set on it is set on the system.
+        public MainModule main { get; } = new MainModule();
+        public EmissionModule emission { get; } = new EmissionModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
 
         // Nothing is simulated, so there are no particles to stop or to add.
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
         public void Emit(EmitParams emitParams, int count) { }
 
-        public struct MainModule
+        public sealed class MainModule
         {
-            readonly ParticleSystem _ps;
-            internal MainModule(ParticleSystem ps) => _ps = ps;
-            public bool loop { get => _ps._loop; set => _ps._loop = value; }
-            public bool playOnAwake { get => _ps._playOnAwake; set => _ps._playOnAwake = value; }
-            public int maxParticles { get => _ps._maxParticles; set => _ps._maxParticles = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => _ps._simulationSpace; set => _ps._simulationSpace = value; }
-            public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
-            public MinMaxCurve startSize { get => _ps._startSize; set => _ps._startSize = value; }
-            public MinMaxCurve gravityModifier { get => _ps._gravityModifier; set => _ps._gravityModifier = value; }
-            public MinMaxCurve startLifetime { get => _ps._startLifetime; set => _ps._startLifetime = value; }
-            public MinMaxCurve startSpeed { get => _ps._startSpeed; set => _ps._startSpeed = value; }
+            public bool loop { get; set; } = true;
+            public bool playOnAwake { get; set; } = true;
+            public int maxParticles { get; set; } = 1000;
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public MinMaxGradient startColor { get; set; }
+            public MinMaxCurve startSize { get; set; } = 1f;
+            public MinMaxCurve gravityModifier { get; set; }
+            public MinMaxCurve startLifetime { get; set; } = 5f;
+            public MinMaxCurve startSpeed { get; set; } = 5f;
         }
 
-        public struct EmissionModule
+        public sealed class EmissionModule
         {
-            readonly ParticleSystem _ps;
-            internal EmissionModule(ParticleSystem ps) => _ps = ps;
-            public bool enabled { get => _ps._emission; set => _ps._emission = value; }
+            public bool enabled { get; set; } = true;
         }
 
-        public struct ColorOverLifetimeModule
+        public sealed class ColorOverLifetimeModule
         {
-            readonly ParticleSystem _ps;
-            internal ColorOverLifetimeModule(ParticleSystem ps) => _ps = ps;
-            public bool enabled { get => _ps._colorOverLifetime; set => _ps._colorOverLifetime = value; }
-            public MinMaxGradient color { get => _ps._lifetimeColor; set => _ps._lifetimeColor = value; }
+            public bool enabled { get; set; }
+            public MinMaxGradient color { get; set; }
         }
 
-        public struct SizeOverLifetimeModule
+        public sealed class SizeOverLifetimeModule
         {
-            readonly ParticleSystem _ps;
-            internal SizeOverLifetimeModule(ParticleSystem ps) => _ps = ps;
-            public bool enabled { get => _ps._sizeOverLifetime; set => _ps._sizeOverLifetime = value; }
-            public MinMaxCurve size { get => _ps._lifetimeSize; set => _ps._lifetimeSize = value; }
+            public bool enabled { get; set; }
+            public MinMaxCurve size { get; set; } = 1f;
         }
 
         public struct MinMaxCurve
