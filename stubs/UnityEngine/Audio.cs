@@ -1,5 +1,4 @@
-// Stand-in for Unity's audio: clips keep their samples; sources keep their settings and play to no device,
-// their playheads moving with Time.
+// Stand-in for Unity's audio: clips keep their samples; sources keep their settings and play to no device, their playheads moving with Time.
 using System;
 
 namespace UnityEngine

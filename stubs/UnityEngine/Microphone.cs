@@ -1,5 +1,4 @@
-// Stand-in for Unity's Microphone: the one device is a 16-bit PCM WAV file named by the environment variable
-// STRATUM_MIC, recorded into the looping clip as time passes; with none named there is no microphone.
+// Stand-in for Unity's Microphone: the one device is a 16-bit PCM WAV file named by the environment variable STRATUM_MIC, recorded into the looping clip as time passes; with none named there is no microphone.
 using System;
 using System.IO;
 using System.Text;
