@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -11,9 +10,8 @@ using Xunit;
 
 namespace Stratum.Tests
 {
-    public class CreaturesTests : IDisposable
+    public class CreaturesTests : DataFolder
     {
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "stratum-mobs-" + Guid.NewGuid().ToString("N"));
         readonly List<MobKind> _hurtBy = new();
         readonly List<(string item, int count)> _gave = new();
         VoxelWorld _world;
@@ -21,10 +19,10 @@ namespace Stratum.Tests
         Sky _sky;
         LocalLink _link;
 
-        public void Dispose()
+        public override void Dispose()
         {
             Host.Reset();
-            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+            base.Dispose();
         }
 
         sealed class Ticker : MonoBehaviour
@@ -129,8 +127,8 @@ namespace Stratum.Tests
         public void CreaturesComeBackFromTheirFile()
         {
             Start(2);
-            Link(2, _folder);
-            Directory.CreateDirectory(_folder);
+            Link(2, Folder);
+            Directory.CreateDirectory(Folder);
             Put(MobKind.Cow, 3, 3);
             _link.UseMob(Put(MobKind.Sheep, -3, 3).Id, "shears");
             Put(MobKind.Boat, 3, -3);
@@ -138,7 +136,7 @@ namespace Stratum.Tests
             var before = _link.Sim.All.Select(m => (m.Kind, m.Flags & MobFlags.Shorn)).OrderBy(k => k).ToList();
             _link.Save();
 
-            Link(2, _folder);
+            Link(2, Folder);
             Assert.Equal(before, _link.Sim.All.Select(m => (m.Kind, m.Flags & MobFlags.Shorn)).OrderBy(k => k).ToList());
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -10,16 +9,9 @@ using UnityEngine.UI;
 namespace Stratum.Tests
 {
     // The person at the keyboard, as the example plays it: boots the game in its own data folder, clicks and types what shows.
-    public sealed class Driver : IDisposable
+    public sealed class Driver : DataFolder
     {
-        readonly string _old = Environment.GetEnvironmentVariable("STRATUM_DATA");
-        readonly string _data = Path.Combine(Path.GetTempPath(), "stratum-tests-" + Guid.NewGuid().ToString("N"));
-
-        public Driver()
-        {
-            Environment.SetEnvironmentVariable("STRATUM_DATA", _data);
-            Boot();
-        }
+        public Driver() => Boot();
 
         public void Boot()
         {
@@ -29,11 +21,10 @@ namespace Stratum.Tests
             Host.Frame(1 / 60f);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Host.Reset();
-            Environment.SetEnvironmentVariable("STRATUM_DATA", _old);
-            if (Directory.Exists(_data)) Directory.Delete(_data, true);
+            base.Dispose();
         }
 
         public static T One<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsOfType<T>().Single();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -97,17 +96,12 @@ namespace Stratum.Tests
         [Fact]
         public void LoginsAreRememberedPerServerAndUserUntilForgotten()
         {
-            string old = Environment.GetEnvironmentVariable("STRATUM_DATA"), data = Path.Combine(Path.GetTempPath(), "stratum-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("STRATUM_DATA", data);     // the prefs file goes there, not into the player's own
-            try
-            {
-                Logins.Remember("play.example:25600", "Ada", "t1");
-                Assert.Equal("t1", Logins.Token(" play.example:25600 ", "Ada "));     // the join form passes its text untrimmed
-                Assert.Equal(("", ""), (Logins.Token("play.example:25600", "Bob"), Logins.Token("other.example:25600", "Ada")));
-                Logins.Forget("play.example:25600", "Ada");
-                Assert.Equal("", Logins.Token("play.example:25600", "Ada"));
-            }
-            finally { Environment.SetEnvironmentVariable("STRATUM_DATA", old); Directory.Delete(data, true); }
+            using var data = new DataFolder();     // the prefs file goes there, not into the player's own
+            Logins.Remember("play.example:25600", "Ada", "t1");
+            Assert.Equal("t1", Logins.Token(" play.example:25600 ", "Ada "));     // the join form passes its text untrimmed
+            Assert.Equal(("", ""), (Logins.Token("play.example:25600", "Bob"), Logins.Token("other.example:25600", "Ada")));
+            Logins.Forget("play.example:25600", "Ada");
+            Assert.Equal("", Logins.Token("play.example:25600", "Ada"));
         }
 
         [Fact]

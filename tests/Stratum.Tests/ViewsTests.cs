@@ -11,24 +11,16 @@ using Xunit;
 
 namespace Stratum.Tests
 {
-    public class ViewsTests : IDisposable
+    // The prefs the views read (voice mode, volume, microphone) go to a folder of the test's own.
+    public class ViewsTests : DataFolder
     {
-        readonly string _old = Environment.GetEnvironmentVariable("STRATUM_DATA");
-        readonly string _data = Path.Combine(Path.GetTempPath(), "stratum-tests-" + Guid.NewGuid().ToString("N"));
+        public ViewsTests() => Host.Reset();
 
-        // The prefs the views read (voice mode, volume, microphone) go to a folder of the test's own.
-        public ViewsTests()
-        {
-            Environment.SetEnvironmentVariable("STRATUM_DATA", _data);
-            Host.Reset();
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             Host.Reset();
-            Environment.SetEnvironmentVariable("STRATUM_DATA", _old);
             Environment.SetEnvironmentVariable("STRATUM_MIC", null);
-            if (Directory.Exists(_data)) Directory.Delete(_data, true);
+            base.Dispose();
         }
 
         sealed class Each : MonoBehaviour
@@ -129,8 +121,8 @@ namespace Stratum.Tests
         [Fact]
         public void TheMicrophoneChoiceStepsThroughTheDevicesAndBackToTheDefault()
         {
-            Directory.CreateDirectory(_data);
-            var wav = Path.Combine(_data, "Desk mic.wav");
+            Directory.CreateDirectory(Folder);
+            var wav = Path.Combine(Folder, "Desk mic.wav");
             File.WriteAllBytes(wav, new byte[44]);    // only its name is listed until it is opened
             Environment.SetEnvironmentVariable("STRATUM_MIC", wav);
             Assert.Equal("Default", MicChoice.Label());

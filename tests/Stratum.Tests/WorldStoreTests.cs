@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Stratum.Game;
@@ -6,19 +5,8 @@ using Xunit;
 
 namespace Stratum.Tests
 {
-    public class WorldStoreTests : IDisposable
+    public class WorldStoreTests : DataFolder
     {
-        readonly string _old = Environment.GetEnvironmentVariable("STRATUM_DATA");
-        readonly string _data = Path.Combine(Path.GetTempPath(), "stratum-tests-" + Guid.NewGuid().ToString("N"));
-
-        public WorldStoreTests() => Environment.SetEnvironmentVariable("STRATUM_DATA", _data);
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("STRATUM_DATA", _old);
-            if (Directory.Exists(_data)) Directory.Delete(_data, true);
-        }
-
         [Fact]
         public void CreatesListsNewestFirstSavesAndDeletes()
         {
@@ -41,7 +29,7 @@ namespace Stratum.Tests
             Assert.Equal(new[] { "Beta" }, WorldStore.List().Select(m => m.name));
 
             // nothing outside the worlds folder is ever deleted
-            var outside = Directory.CreateDirectory(Path.Combine(_data, "keep")).FullName;
+            var outside = Directory.CreateDirectory(Path.Combine(Folder, "keep")).FullName;
             WorldStore.Delete(new WorldMeta { Folder = outside });
             WorldStore.Delete(null);
             Assert.True(Directory.Exists(outside));

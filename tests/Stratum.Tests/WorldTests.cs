@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Stratum.Core;
 using Stratum.Game;
@@ -10,14 +9,12 @@ using Xunit;
 
 namespace Stratum.Tests
 {
-    public class WorldTests : IDisposable
+    public class WorldTests : DataFolder
     {
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "stratum-world-" + Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
+        public override void Dispose()
         {
             Host.Reset();
-            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+            base.Dispose();
         }
 
         // A world around the origin, run by frames as the game runs it, until the near columns are drawn.
@@ -47,14 +44,14 @@ namespace Stratum.Tests
         [Fact]
         public void ABlockSetAndSavedIsThereWhenTheWorldIsLoadedAgain()
         {
-            var w = Ready(_folder);
+            var w = Ready(Folder);
             var seen = new List<(int, int, int, byte, byte)>();
             w.Changed += (x, y, z, old, id) => seen.Add((x, y, z, old, id));
             w.Set(3, 200, -4, Blocks.Bricks);
             Assert.Equal((3, 200, -4, Blocks.Air, Blocks.Bricks), Assert.Single(seen));
             w.Save();
 
-            w = Ready(_folder);
+            w = Ready(Folder);
             Assert.Equal(Blocks.Bricks, w.Get(3, 200, -4));
             Assert.True(w.Top(3, -4, out int h, out byte top));
             Assert.Equal((200, Blocks.Bricks), (h, top));
