@@ -25,12 +25,6 @@ namespace Stratum.Tests
             base.Dispose();
         }
 
-        sealed class Ticker : MonoBehaviour
-        {
-            public Link Link;
-            void Update() => Link.Tick(Time.deltaTime);
-        }
-
         // A stone floor at y 199 over the land round the origin, the player on it, the clock held, and a link ticked every frame.
         void Start(int difficulty, float time01 = 0.4f)
         {
@@ -51,10 +45,10 @@ namespace Stratum.Tests
         void Link(int difficulty, string folder)
         {
             _hurtBy.Clear(); _gave.Clear();
-            _link = new LocalLink(_world, _player, _sky, folder, 11, difficulty);
-            _link.Hurt += (dmg, from, kind) => _hurtBy.Add(kind);
-            _link.Gave += (item, count, wear) => _gave.Add((item, count));
-            new GameObject("Link").AddComponent<Ticker>().Link = _link;
+            var link = _link = new LocalLink(_world, _player, _sky, folder, 11, difficulty);
+            link.Hurt += (dmg, from, kind) => _hurtBy.Add(kind);
+            link.Gave += (item, count, wear) => _gave.Add((item, count));
+            new GameObject("Link").AddComponent<Joined.Ticker>().Tick = () => link.Tick(Time.deltaTime);
         }
 
         void Run(float seconds)

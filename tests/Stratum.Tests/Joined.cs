@@ -13,11 +13,11 @@ namespace Stratum.Tests
         public readonly VoxelWorld World;
         public readonly Player Player;
         public readonly LocalLink Link;
-        public readonly Interaction Hands;
         public readonly Hud Hud;
         public readonly SignView Signs;
 
-        sealed class Ticker : MonoBehaviour
+        // Test code run every frame, as a behaviour of the game would be.
+        public sealed class Ticker : MonoBehaviour
         {
             public Action Tick;
             void Update() => Tick();
@@ -40,9 +40,9 @@ namespace Stratum.Tests
             Link = new LocalLink(World, Player, sky, null, 11, 0);
             var creatures = Creatures.Create(World, cam.transform);
             Signs = SignView.Create(World);
-            Hands = Interaction.Create(Player, creatures, sky, Signs, Link);
-            Hud = Hud.Create(Player, Hands, sky, World);
-            Hands.Hud = Hud;
+            var hands = Interaction.Create(Player, creatures, sky, Signs, Link);
+            Hud = Hud.Create(Player, hands, sky, World);
+            hands.Hud = Hud;
             Hud.Link = Link;
             Hud.CloseBoxed = Link.CloseBox;
             Link.BoxOpened += Hud.OpenBox;

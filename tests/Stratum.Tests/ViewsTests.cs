@@ -23,12 +23,6 @@ namespace Stratum.Tests
             base.Dispose();
         }
 
-        sealed class Each : MonoBehaviour
-        {
-            public Action Do;
-            void Update() => Do();
-        }
-
         static void Run(float seconds)
         {
             for (float t = 0; t < seconds; t += 0.05f) Host.Frame(0.05f);
@@ -65,7 +59,7 @@ namespace Stratum.Tests
             var cam = new GameObject("Camera").AddComponent<Camera>();
             var avatars = Avatars.Create(null, null, cam);
             var creatures = Creatures.Create(null, cam.transform);
-            new GameObject("Draw").AddComponent<Each>().Do = () =>
+            new GameObject("Draw").AddComponent<Joined.Ticker>().Tick = () =>
             {
                 var list = new List<MobState>();
                 avatars.Rides(list);
@@ -146,7 +140,7 @@ namespace Stratum.Tests
                 new MobState { Id = 2, Kind = MobKind.Pig, Pos = new Vector3(4, 70, 0), Health = 1 },
                 new MobState { Id = 3, Kind = MobKind.Arrow, Pos = new Vector3(-2, 70.5f, 0), Health = 1 },
             };
-            new GameObject("Draw").AddComponent<Each>().Do = () => creatures.Show(mobs, Time.deltaTime);
+            new GameObject("Draw").AddComponent<Joined.Ticker>().Tick = () => creatures.Show(mobs, Time.deltaTime);
             Host.Frame(0.05f);
             Assert.Equal(new[] { "Flames", "Cow", "Pig", "Arrow" }, Children(creatures));
 
