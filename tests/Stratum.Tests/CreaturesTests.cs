@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -11,9 +10,8 @@ using Xunit;
 
 namespace Stratum.Tests
 {
-    public class CreaturesTests : IDisposable
+    public class CreaturesTests : DataFolder
     {
-        readonly string _folder = Path.Combine(Path.GetTempPath(), "stratum-mobs-" + Guid.NewGuid().ToString("N"));
         readonly List<MobKind> _hurtBy = new();
         readonly List<(string item, int count)> _gave = new();
         VoxelWorld _world;
@@ -21,16 +19,10 @@ namespace Stratum.Tests
         Sky _sky;
         LocalLink _link;
 
-        public void Dispose()
+        public override void Dispose()
         {
             Host.Reset();
-            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-        }
-
-        sealed class Ticker : MonoBehaviour
-        {
-            public Link Link;
-            void Update() => Link.Tick(Time.deltaTime);
+            base.Dispose();
         }
 
         // A stone floor at y 199 over the land round the origin, the player on it, the clock held, and a link ticked every frame.
@@ -53,10 +45,10 @@ namespace Stratum.Tests
         void Link(int difficulty, string folder)
         {
             _hurtBy.Clear(); _gave.Clear();
-            _link = new LocalLink(_world, _player, _sky, folder, 11, difficulty);
-            _link.Hurt += (dmg, from, kind) => _hurtBy.Add(kind);
-            _link.Gave += (item, count, wear) => _gave.Add((item, count));
-            new GameObject("Link").AddComponent<Ticker>().Link = _link;
+            var link = _link = new LocalLink(_world, _player, _sky, folder, 11, difficulty);
+            link.Hurt += (dmg, from, kind) => _hurtBy.Add(kind);
+            link.Gave += (item, count, wear) => _gave.Add((item, count));
+            new GameObject("Link").AddComponent<Joined.Ticker>().Tick = () => link.Tick(Time.deltaTime);
         }
 
         void Run(float seconds)
@@ -129,8 +121,8 @@ namespace Stratum.Tests
         public void CreaturesComeBackFromTheirFile()
         {
             Start(2);
-            Link(2, _folder);
-            Directory.CreateDirectory(_folder);
+            Link(2, Folder);
+            Directory.CreateDirectory(Folder);
             Put(MobKind.Cow, 3, 3);
             _link.UseMob(Put(MobKind.Sheep, -3, 3).Id, "shears");
             Put(MobKind.Boat, 3, -3);
@@ -138,7 +130,7 @@ namespace Stratum.Tests
             var before = _link.Sim.All.Select(m => (m.Kind, m.Flags & MobFlags.Shorn)).OrderBy(k => k).ToList();
             _link.Save();
 
-            Link(2, _folder);
+            Link(2, Folder);
             Assert.Equal(before, _link.Sim.All.Select(m => (m.Kind, m.Flags & MobFlags.Shorn)).OrderBy(k => k).ToList());
         }
 

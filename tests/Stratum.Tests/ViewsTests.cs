@@ -11,30 +11,16 @@ using Xunit;
 
 namespace Stratum.Tests
 {
-    public class ViewsTests : IDisposable
+    // The prefs the views read (voice mode, volume, microphone) go to a folder of the test's own.
+    public class ViewsTests : DataFolder
     {
-        readonly string _old = Environment.GetEnvironmentVariable("STRATUM_DATA");
-        readonly string _data = Path.Combine(Path.GetTempPath(), "stratum-tests-" + Guid.NewGuid().ToString("N"));
+        public ViewsTests() => Host.Reset();
 
-        // The prefs the views read (voice mode, volume, microphone) go to a folder of the test's own.
-        public ViewsTests()
-        {
-            Environment.SetEnvironmentVariable("STRATUM_DATA", _data);
-            Host.Reset();
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             Host.Reset();
-            Environment.SetEnvironmentVariable("STRATUM_DATA", _old);
             Environment.SetEnvironmentVariable("STRATUM_MIC", null);
-            if (Directory.Exists(_data)) Directory.Delete(_data, true);
-        }
-
-        sealed class Each : MonoBehaviour
-        {
-            public Action Do;
-            void Update() => Do();
+            base.Dispose();
         }
 
         static void Run(float seconds)
@@ -73,7 +59,7 @@ namespace Stratum.Tests
             var cam = new GameObject("Camera").AddComponent<Camera>();
             var avatars = Avatars.Create(null, null, cam);
             var creatures = Creatures.Create(null, cam.transform);
-            new GameObject("Draw").AddComponent<Each>().Do = () =>
+            new GameObject("Draw").AddComponent<Joined.Ticker>().Tick = () =>
             {
                 var list = new List<MobState>();
                 avatars.Rides(list);
@@ -129,8 +115,8 @@ namespace Stratum.Tests
         [Fact]
         public void TheMicrophoneChoiceStepsThroughTheDevicesAndBackToTheDefault()
         {
-            Directory.CreateDirectory(_data);
-            var wav = Path.Combine(_data, "Desk mic.wav");
+            Directory.CreateDirectory(Folder);
+            var wav = Path.Combine(Folder, "Desk mic.wav");
             File.WriteAllBytes(wav, new byte[44]);    // only its name is listed until it is opened
             Environment.SetEnvironmentVariable("STRATUM_MIC", wav);
             Assert.Equal("Default", MicChoice.Label());
@@ -154,7 +140,7 @@ namespace Stratum.Tests
                 new MobState { Id = 2, Kind = MobKind.Pig, Pos = new Vector3(4, 70, 0), Health = 1 },
                 new MobState { Id = 3, Kind = MobKind.Arrow, Pos = new Vector3(-2, 70.5f, 0), Health = 1 },
             };
-            new GameObject("Draw").AddComponent<Each>().Do = () => creatures.Show(mobs, Time.deltaTime);
+            new GameObject("Draw").AddComponent<Joined.Ticker>().Tick = () => creatures.Show(mobs, Time.deltaTime);
             Host.Frame(0.05f);
             Assert.Equal(new[] { "Flames", "Cow", "Pig", "Arrow" }, Children(creatures));
 
