@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         static readonly List<Object> _doomed = new List<Object>();
-        static Vector2 _move;
+        static Vector2 _move, _scroll;
 
         // Set when the game calls Application.Quit.
         public static bool QuitAsked { get; internal set; }
@@ -35,7 +35,8 @@ namespace UnityEngine
             var mouse = Mouse.current;
             mouse.Edges();
             mouse.delta.Value = _move;
-            _move = Vector2.zero;
+            mouse.scroll.Value = _scroll;
+            _move = _scroll = Vector2.zero;
 
             // behaviours added during this frame's Updates start on the next frame
             var live = Objects.ToArray().SelectMany(g => g._comps).OfType<MonoBehaviour>().ToArray();
@@ -53,7 +54,7 @@ namespace UnityEngine
             Time.Zero();
             Keyboard.current = new Keyboard();
             Mouse.current = new Mouse();
-            _move = Vector2.zero;
+            _move = _scroll = Vector2.zero;
             Cursor.lockState = CursorLockMode.None;
             QuitAsked = false;
             PlayerPrefs.Forget();
@@ -75,6 +76,8 @@ namespace UnityEngine
         }
 
         public static void MouseMove(Vector2 delta) => _move += delta;
+        public static void MouseAt(Vector2 screenPos) => Mouse.current.position.Value = screenPos;
+        public static void Scroll(float y) => _scroll += new Vector2(0f, y);
 
         internal static void Doom(Object o) => _doomed.Add(o);
 
