@@ -12,7 +12,9 @@ namespace Stratum.Core
     {
         public const float Step = 0.1f;
         static readonly int[] X6 = { 1, -1, 0, 0, 0, 0 }, Y6 = { 0, 0, 1, -1, 0, 0 }, Z6 = { 0, 0, 0, 0, 1, -1 };
-        static readonly int[] FX = { 0, -1, 0, 1 }, FZ = { -1, 0, 1, 0 };   // a front looks toward -z turned by its facing
+        // a front looks toward -z turned by its facing: out of the side across from the facing's
+        static int FX(int f) => Rails.DX[(f + 2) & 3];
+        static int FZ(int f) => Rails.DZ[(f + 2) & 3];
 
         readonly Func<int, int, int, byte> _get;
         readonly Action<int, int, int, byte> _set;
@@ -55,7 +57,7 @@ namespace Stratum.Core
                     else if (Repeater(b))
                     {
                         int f = (b - Blocks.Repeater) & 3;
-                        Turn(x, y, z, b, (byte)((Into(x - FX[f], y, z - FZ[f], x, y, z, false) ? Blocks.RepeaterOn : Blocks.Repeater) + f));
+                        Turn(x, y, z, b, (byte)((Into(x - FX(f), y, z - FZ(f), x, y, z, false) ? Blocks.RepeaterOn : Blocks.Repeater) + f));
                     }
                 }
             }
@@ -96,7 +98,7 @@ namespace Stratum.Core
 
         // Is b at x,y,z a lit repeater whose front is tx,ty,tz?
         static bool Points(byte b, int x, int y, int z, int tx, int ty, int tz) =>
-            b >= Blocks.RepeaterOn && b < Blocks.RepeaterOn + 4 && tx == x + FX[b - Blocks.RepeaterOn] && tz == z + FZ[b - Blocks.RepeaterOn] && ty == y;
+            b >= Blocks.RepeaterOn && b < Blocks.RepeaterOn + 4 && tx == x + FX(b - Blocks.RepeaterOn) && tz == z + FZ(b - Blocks.RepeaterOn) && ty == y;
 
         // A run of dust, found whole, lit from what drives it, weaker by one a block.
         void Wire(int x0, int y0, int z0, HashSet<(int, int, int)> done)
