@@ -45,6 +45,21 @@ namespace Stratum.Tests
         }
 
         [Fact]
+        public void ModeClickedTwiceMakesASurvivalWorldAgain()
+        {
+            using var d = new Driver();
+            d.Click("Play");
+            d.Click("New World");
+            d.Click("Mode: Survival");
+            Assert.DoesNotContain("Difficulty: Normal", d.Texts);
+            d.Click("Mode: Creative");
+            Assert.Contains("Mode: Survival", d.Texts);
+            Assert.Contains("Difficulty: Normal", d.Texts);
+            d.Click("Create World");
+            Assert.False(WorldStore.List().Single().creative);
+        }
+
+        [Fact]
         public void ANewWorldIsMadeAndThePlayerStandsWalksAndOpensThePack()
         {
             using var d = new Driver();

@@ -278,7 +278,7 @@ namespace Stratum.Game
                 else
                 {
                     _menus.ShowPause();
-                    _menus.SetOnline(_net != null, _net != null ? $"{_address}  ·  {_avatars.Count + 1} playing" : null);   // its button only takes a text while shown
+                    _menus.SetOnline(_net != null, _net != null ? $"{_address}  ·  {_avatars.Count + 1} playing" : null);
                 }
             }
             else if (kb != null && kb[Key.E].wasPressedThisFrame && !typing && !_menus.AnyOpen)

@@ -161,6 +161,6 @@ namespace Stratum.Game
             return s;
         }
 
-        public static void SetText(Button b, string text) => b.GetComponentInChildren<Text>().text = text;
+        public static void SetText(Button b, string text) => b.GetComponentInChildren<Text>(true).text = text;
     }
 }
