@@ -126,6 +126,9 @@ namespace Stratum.Tests
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
             Assert.True(p.Inv.Slots.All(s => s.Empty));
             Assert.Equal(Blocks.Satchel, Driver.One<VoxelWorld>().Get(at.x, at.y, at.z));
+            d.Wait(10);   // a dead player neither heals nor dies again behind the screen
+            Assert.Equal(0f, p.Health);
+            Assert.Contains($"Everything you carried is in a satchel where you fell, at {at.x} {at.y} {at.z}.", d.Texts);
 
             d.Click("Respawn");
             Assert.Equal((20f, spawn), (p.Health, p.Feet));

@@ -230,10 +230,10 @@ namespace Stratum.Game
                 if (done >= 1) { _loading = false; _menus.HideAll(); Sfx.I.InGame = true; }
             }
 
-            // Loading, or paused offline, the world holds still; a server's world goes on.
+            // Loading, or paused offline, the world holds still; a server's world goes on. A dead player waits for Respawn.
             bool still = _loading || _net == null && _menus.PauseOpen;
             _sky.Frozen = still;
-            _player.enabled = !still;
+            _player.enabled = !still && _player.Health > 0;
             if (!still) _link.Tick(dt);
             _shown.Clear();
             _shown.AddRange(_link.Mobs);
