@@ -98,6 +98,24 @@ namespace Stratum.Tests
         }
 
         [Fact]
+        public void TwoSheepFedWheatBreedAndAParentFedAgainTakesTheWheatItIsGiven()
+        {
+            var g = new Joined();
+            g.Hold("wheat", 10);
+            var sheep = new List<Mob>();
+            foreach (var x in new[] { -1.5f, 2.5f }) { g.Link.Sim.Park(MobKind.Sheep, x, 200, 3.5f, 0); sheep.Add(g.Link.Sim.All.Last()); }
+            void Feed(Mob m) { g.LookAt(m.X, m.Y + 0.7f, m.Z); g.Press(1); }
+            foreach (var m in sheep) Feed(m);
+            Assert.Equal(8, g.Player.Inv.Held.Count);
+            for (int i = 0; i < 100 && !g.Link.Mobs.Any(s => (s.More & MobMore.Baby) != 0); i++) g.Run(0.1f);
+            Assert.Single(g.Link.Mobs, s => s.Kind == MobKind.Sheep && (s.More & MobMore.Baby) != 0);
+
+            Feed(sheep[0]);
+            Assert.Equal(7, g.Player.Inv.Held.Count);
+            Assert.NotEqual(0, g.Link.Mobs.Single(s => s.Id == sheep[0].Id).More & MobMore.InLove);
+        }
+
+        [Fact]
         public void MountingAParkedBoatTakesItOutAndGettingOutParksItAgain()
         {
             Start(2);

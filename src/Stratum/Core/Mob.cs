@@ -35,7 +35,7 @@ namespace Stratum.Core
         public byte Flags, More;
 
         // the sim's own: motion, timers, where it is going, who shot it (arrows) and where it lives (villagers)
-        internal float Vx, Vy, Vz, Fall, HurtT, AttackT, Cool, Fire, BurnT, Love, Rest, Age, Voice, Wait, Panic, Power, GoX, GoY, GoZ;
+        internal float Vx, Vy, Vz, Fall, HurtT, AttackT, Cool, Fire, BurnT, Love, Age, Voice, Wait, Panic, Power, GoX, GoY, GoZ;
         internal int Owner, Angry, HomeX, HomeZ;
         internal bool Ground, Going;
 

@@ -179,7 +179,7 @@ namespace Stratum.Core
         void Live(Mob m, float dt)
         {
             var d = m.Def;
-            m.HurtT -= dt; m.AttackT -= dt; m.Cool -= dt; m.Rest -= dt; m.Panic -= dt; m.Age += dt;
+            m.HurtT -= dt; m.AttackT -= dt; m.Cool -= dt; m.Panic -= dt; m.Age += dt;
             if (m.Love > 0) m.Love -= dt;
             Set(m, MobFlags.Hurt, m.HurtT > 0); Set(m, MobFlags.Attacking, m.AttackT > 0);
             m.More = (byte)(m.Love > 0 ? m.More | MobMore.InLove : m.More & ~MobMore.InLove);
@@ -217,7 +217,7 @@ namespace Stratum.Core
                 m.GoX = mate.X; m.GoZ = mate.Z; speed = d.Speed * 0.6f;
                 if (Dist2(mate, m.X, m.Y, m.Z) < 2.25f)
                 {
-                    m.Love = mate.Love = 0; m.Rest = mate.Rest = 300;
+                    m.Love = mate.Love = 0;
                     var baby = Add(m.Kind, (m.X + mate.X) / 2, m.Y, (m.Z + mate.Z) / 2, m.Yaw);
                     baby.More = MobMore.Baby;
                     if (d.Say != null) Sound?.Invoke(baby, d.Say);
@@ -395,7 +395,7 @@ namespace Stratum.Core
             }
             if (item == null || item != m.Def.Food) return null;
             if (baby) m.Age += 30;                      // feeding a young one hurries it along
-            else if (m.Love <= 0 && m.Rest <= 0) m.Love = 30;
+            else if (m.Love <= 0) m.Love = 30;
             else return null;
             m.Yaw = Yaw(px - m.X, pz - m.Z);
             Sound?.Invoke(m, "eat");
