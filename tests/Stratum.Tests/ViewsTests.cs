@@ -155,6 +155,14 @@ namespace Stratum.Tests
             mobs.RemoveAt(0);
             Host.Frame(0.05f);
             Assert.Equal(new[] { "Flames", "Pig", "Arrow" }, Children(creatures));
+
+            // An imp hovers about where its body hangs, however long it is drawn.
+            mobs.Add(new MobState { Id = 4, Kind = MobKind.Imp, Pos = new Vector3(0, 70, 4), Health = 1 });
+            for (int i = 0; i < 60; i++)
+            {
+                Host.Frame(0.05f);
+                Assert.InRange(creatures.transform.Find("Imp").Cast<Transform>().ElementAt(2).localPosition.y, 0.48f, 0.62f);
+            }
         }
     }
 }

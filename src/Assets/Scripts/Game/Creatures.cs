@@ -251,7 +251,7 @@ namespace Stratum.Game
             if (s.Kind == MobKind.Imp)
             {
                 var j = m.Body;
-                j.localPosition = new Vector3(0, j.localPosition.y, 0) + Vector3.up * (Mathf.Sin(Time.time * 3f + s.Id) * 0.06f);
+                j.localPosition = new Vector3(0, 0.55f, 0) + Vector3.up * (Mathf.Sin(Time.time * 3f + s.Id) * 0.06f);
             }
             if (m.Wool != null)
             {
