@@ -48,14 +48,13 @@ namespace Stratum.Core
 
         // id[+variants by facing][^family] key faces(top/side/bottom/front) hardness tool+tier sound drop(= itself, *count, %chance) flags light
         // flags: n not solid, t not opaque, c climb, w sway, x container, W water, L lava, i not held; shape + cross T torch _ flat | thin # pane s sign b low
-        // Some wool and stone faces are painted in other colours than their names say: a block takes the face painted as it looks.
         static readonly string[] Table =
         {
             "0 air Stone -1 - Stone - nti",
             "1 stone Stone 1.5 p1 Stone cobble",
             "2 granite Granite 1.5 p1 Stone =",
             "3 basalt Basalt 2 p1 Stone =",
-            "4 limestone Obsidian 1.2 p1 Stone =",
+            "4 limestone Limestone 1.2 p1 Stone =",
             "5 dirt Dirt 0.5 s Earth =",
             "6 grass GrassTop/GrassSide/Dirt 0.6 s Earth dirt i",
             "7 sand Sand 0.5 s Earth =",
@@ -66,7 +65,7 @@ namespace Stratum.Core
             "12 snowy_grass Snow/SnowSide/Dirt 0.6 s Earth dirt i",
             "13 ice Ice 0.5 p Glass - ti",
             "14 water Water -1 - Earth - ntWi",
-            "15 obsidian Coal 50 p3 Stone =",
+            "15 obsidian Obsidian 50 p3 Stone =",
             "16 oak_log OakTop/OakLog 2 a Wood =",
             "17 oak_leaves OakLeaves 0.2 x Plant oak_sapling%8 twi",
             "18 birch_log BirchTop/BirchLog 2 a Wood =",
@@ -108,15 +107,15 @@ namespace Stratum.Core
             "63+4 bed BedTop/BedSide/PlanksOak 0.2 - Fabric = tb",
             "67+4^63 bed_head BedHeadTop/BedSide/PlanksOak 0.2 - Fabric bed tbi",
             "71 white_wool WoolWhite 0.8 x Fabric =",
-            "72 red_wool WoolBlue 0.8 x Fabric =",
-            "73 green_wool WoolPurple 0.8 x Fabric =",
+            "72 red_wool WoolRed 0.8 x Fabric =",
+            "73 green_wool WoolGreen 0.8 x Fabric =",
             "74 brown_wool WoolBrown 0.8 x Fabric =",
-            "75 blue_wool WoolBlack 0.8 x Fabric =",
+            "75 blue_wool WoolBlue 0.8 x Fabric =",
             "76 yellow_wool WoolYellow 0.8 x Fabric =",
-            "77 gray_wool WoolRed 0.8 x Fabric =",
-            "78 black_wool WoolGreen 0.8 x Fabric =",
+            "77 purple_wool WoolPurple 0.8 x Fabric =",
+            "78 black_wool WoolBlack 0.8 x Fabric =",
             "79 lava Lava -1 - Stone - ntLi 15",
-            "80 coal_block Limestone 5 p1 Stone =",
+            "80 coal_block Coal 5 p1 Stone =",
             "81+4 door DoorLower 3 a Wood = t|",
             "85+4^81 door_top DoorUpper 3 a Wood door t|i",
             "89+4^81 open_door DoorLower 3 a Wood door nt|i",

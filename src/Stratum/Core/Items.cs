@@ -65,7 +65,7 @@ namespace Stratum.Core
             "torch*4 = coal stick", "bone_meal*3 = bone", "arrow*4 = stick feather", "book = paper*3 hide", "lamp = sunstone_shard*4",
             "white_wool = string*4", "red_wool = white_wool red_flower", "yellow_wool = white_wool yellow_flower",
             "blue_wool = white_wool blue_flower", "green_wool = white_wool cactus", "brown_wool = white_wool dirt",
-            "gray_wool = white_wool gravel", "black_wool = white_wool coal",
+            "purple_wool = white_wool red_flower blue_flower", "black_wool = white_wool coal",
             "wheat*9 = hay_bale", "mossy_cobble = cobble seeds",
             "W chest = oak_planks*8", "W furnace = cobble*8", "W forge = furnace iron_ingot*4 ember*2", "W anvil = iron_ingot*9",
             "W cauldron = iron_ingot*7", "W enchanting_table = book diamond*2 obsidian*4", "W ladder*3 = stick*7",

@@ -63,7 +63,7 @@ namespace Stratum.Game
                 case Tex.Stone: Rock(p, Hex(0x85868A), Hex(0x6C6D72), 0.18f, true); return 2.5f;
                 case Tex.Granite: Layered(p, Hex(0x50555F), Hex(0x3B3F48), 7); return 3f;
                 case Tex.Basalt: Columns(p, Hex(0x34343A), Hex(0x24242A)); return 3f;
-                case Tex.Limestone: Rock(p, Hex(0x4A4A4E), Hex(0x1C1C20), 0.45f, false); return 4f;
+                case Tex.Limestone: Rock(p, Hex(0x9FA4B0), Hex(0x8C909C), 0.45f, false); return 4f;
 
                 case Tex.Dirt: Dirt(p); return 2.5f;
                 case Tex.GrassTop: GrassTop(p); return 2f;
@@ -77,7 +77,7 @@ namespace Stratum.Game
                 case Tex.Ice: Ice(p); return 1f;
                 case Tex.Water: Water(p); return 1f;
 
-                case Tex.Obsidian: Rock(p, Hex(0x9FA4B0), Hex(0x8C909C), 0.08f, false); return 1f;
+                case Tex.Obsidian: Rock(p, Hex(0x4A4A4E), Hex(0x1C1C20), 0.08f, false); return 1f;
                 case Tex.OakLog: Bark(p, Hex(0x6A5034), Hex(0x3E2D1C), 7); return 4f;
                 case Tex.OakTop: Rings(p, Hex(0xB08A58), Hex(0x8A6A40), Hex(0x5A4128)); return 2f;
                 case Tex.OakLeaves: Leaves(p, new Color(0.8f, 0.92f, 0.74f), 0.30f, 5); return 3f;
@@ -135,13 +135,13 @@ namespace Stratum.Game
                 case Tex.Hide: Planks(p, Hex(0x9A7448), 4); Frame(p, Hex(0x5A4128), 3); return 2.5f;
 
                 case Tex.WoolWhite: Wool(p, Hex(0xE8E6E0)); return 2f;
-                case Tex.WoolRed: Wool(p, Hex(0x8A8C90)); return 2f;
-                case Tex.WoolGreen: Wool(p, Hex(0x2A2A30)); return 2f;
+                case Tex.WoolRed: Wool(p, Hex(0xB0302C)); return 2f;
+                case Tex.WoolGreen: Wool(p, Hex(0x4F7A2E)); return 2f;
                 case Tex.WoolBrown: Wool(p, Hex(0x7A5636)); return 2f;
-                case Tex.WoolBlue: Wool(p, Hex(0xB0302C)); return 2f;
+                case Tex.WoolBlue: Wool(p, Hex(0x34509E)); return 2f;
                 case Tex.WoolYellow: Wool(p, Hex(0xE8C03A)); return 2f;
-                case Tex.WoolPurple: Wool(p, Hex(0x4F7A2E)); return 2f;
-                case Tex.WoolBlack: Wool(p, Hex(0x34509E)); return 2f;
+                case Tex.WoolPurple: Wool(p, Hex(0x6A3A8C)); return 2f;
+                case Tex.WoolBlack: Wool(p, Hex(0x2A2A30)); return 2f;
 
                 case Tex.Lava: Lava(p); return 1.5f;
                 case Tex.Coal: Obsidian(p); return 2.5f;
