@@ -113,7 +113,7 @@ namespace Stratum.Tests
             g.Press(1);
             Assert.True(g.Hud.BoxOpen);
             Host.Key(Key.LeftShift, true);
-            Slot(g, "Grid").OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            Click(Slot(g, "Grid"));
             Host.Key(Key.LeftShift, false);
             g.Hud.CloseInventory();
             Assert.Equal(0, g.Player.Inv.Count("cobble"));
@@ -122,7 +122,39 @@ namespace Stratum.Tests
             Assert.Contains(Slot(g, "Crafting/Chest").GetComponentsInChildren<Text>(), t => t.text == "10");
         }
 
-        static SlotView Slot(Joined g, string grid) => g.Hud.transform.Find("HudCanvas/Backpack/Panel/" + grid).GetComponentsInChildren<SlotView>()[0];
+        static SlotView Slot(Joined g, string grid, int i = 0) => g.Hud.transform.Find("HudCanvas/Backpack/Panel/" + grid).GetComponentsInChildren<SlotView>()[i];
+
+        static void Click(SlotView slot) => slot.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+
+        [Fact]
+        public void ClosingThePackPutsBackAWornToolAsItIsAndKeepsWhatDoesNotFitOnTheMouseAndTheBench()
+        {
+            var g = new Joined();
+            var inv = g.Player.Inv;
+            var pick = new Stack("iron_pickaxe", 1) { Wear = 40 };
+            inv.Slots[9] = pick;
+            g.Hud.OpenInventory("anvil");
+            g.Run(0.1f);
+            Click(Slot(g, "Grid"));
+            g.Hud.CloseInventory();
+            Assert.Equal(pick, inv.Slots.Single(s => s.Item == "iron_pickaxe"));
+
+            Array.Fill(inv.Slots, new Stack("cobble", 64), 0, 36);
+            inv.Slots[9] = pick;
+            g.Hud.OpenInventory("anvil");
+            g.Run(0.1f);
+            Click(Slot(g, "Grid"));
+            Click(Slot(g, "Crafting/Work"));   // the pick on the anvil
+            Click(Slot(g, "Grid", 1));         // cobble on the mouse
+            inv.Slots[9] = inv.Slots[10] = new Stack("dirt", 64);
+            g.Hud.CloseInventory();            // the pack is full
+            inv.Slots[9] = inv.Slots[10] = Stack.None;
+            g.Hud.OpenInventory("anvil");
+            g.Run(0.1f);
+            g.Hud.CloseInventory();
+            Assert.Equal(35 * 64, inv.Count("cobble"));
+            Assert.Equal(pick, inv.Slots.Single(s => s.Item == "iron_pickaxe"));
+        }
 
         [Fact]
         public void WordsWrittenOnAPlacedSignAreShownAndOnAWallItHangsFacingOut()

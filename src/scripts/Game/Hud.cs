@@ -736,11 +736,13 @@ namespace Stratum.Game
         {
             if (!_cursor.Empty)
             {
-                if (!P.Creative && P.Inv.Add(_cursor.Item, _cursor.Count) > 0) Toast("Your pack is full");
-                _cursor = Stack.None;
+                var s = _cursor;   // worn or enchanted, it goes back as it is; what doesn't fit stays on the mouse
+                int left = P.Creative ? 0 : s.Wear > 0 || s.Item.Contains("@") ? Put(s) : P.Inv.Add(s.Item, s.Count);
+                if (left > 0) Toast("Your pack is full");
+                _cursor = left > 0 ? new Stack(s.Item, left) { Wear = s.Wear } : Stack.None;
             }
             if (_station == "chest") { _box = null; Sfx.I?.Play("chest_close", 0.6f, 1f); CloseBoxed?.Invoke(); }
-            if (WorkStation) ReturnWork();          // anything left on the bench comes back to the pack
+            if (WorkStation) ReturnWork();          // anything left on the bench comes back to the pack, as far as it fits
             _inv.SetActive(false);
         }
 
@@ -1194,7 +1196,7 @@ namespace Stratum.Game
                 var s = _work[i];
                 int left = s.Wear > 0 || s.Item.Contains("@") ? Put(s) : P.Inv.Add(s.Item, s.Count);
                 if (left > 0) Toast("Your pack is full");
-                _work[i] = Stack.None;
+                _work[i] = left > 0 ? new Stack(s.Item, left) { Wear = s.Wear } : Stack.None;
             }
         }
 
