@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Stratum.Core;
 using Stratum.Game;
@@ -55,6 +56,24 @@ namespace Stratum.Tests
             Assert.Equal(Blocks.Bricks, w.Get(3, 200, -4));
             Assert.True(w.Top(3, -4, out int h, out byte top));
             Assert.Equal((200, Blocks.Bricks), (h, top));
+        }
+
+        [Fact]
+        public void AnEditedColumnThatCannotBeWrittenStaysUntilItIsSaved()
+        {
+            var w = Ready(Folder);
+            string chunks = Path.Combine(Folder, "chunks");
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(chunks, "");   // a file where the folder goes: no column can be written
+            w.Set(3, 200, -4, Blocks.Bricks);
+            w.Focus = new GameObject("Far away").transform;
+            w.Focus.position = new Vector3(2000, 0, 2000);
+            Host.Frame(0.02f);
+            File.Delete(chunks);
+            w.Save();
+
+            w = Ready(Folder);
+            Assert.Equal(Blocks.Bricks, w.Get(3, 200, -4));
         }
 
         [Fact]

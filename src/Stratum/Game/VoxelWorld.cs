@@ -215,7 +215,7 @@ namespace Stratum.Game
 
         bool Read(long k, byte[] into)
         {
-            lock (_lock) if (_kept.Remove(k, out var kept)) { kept.CopyTo(into, 0); return true; }
+            lock (_lock) if (_kept.TryGetValue(k, out var kept)) { kept.CopyTo(into, 0); return true; }
             if (_folder == null || !File.Exists(PathOf(k))) return false;
             try
             {
@@ -296,6 +296,7 @@ namespace Stratum.Game
         void Drop(Column c)
         {
             if (c.Unsaved) Write(c);
+            if (c.Unsaved) return;   // not written: it stays, and is tried again when next dropped or saved
             if (c.Go != null) { Destroy(c.Go); Destroy(c.Mesh); }
             _cols.Remove(K(c.X, c.Z));
             if (_last == c) _last = null;
