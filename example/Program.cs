@@ -34,7 +34,7 @@ namespace Stratum.Example
                 string cmd = sp < 0 ? line : line[..sp], rest = sp < 0 ? "" : line[(sp + 1)..].Trim();
                 if (cmd == "quit") break;
                 try { Do(cmd, rest); }
-                catch (FormatException) { Console.Error.WriteLine("can't read: " + line); }
+                catch (Exception e) when (e is FormatException or IndexOutOfRangeException) { Console.Error.WriteLine("can't read: " + line); }
             }
         }
 
@@ -56,6 +56,7 @@ namespace Stratum.Example
                 case "type":
                     // the field is one word or "quoted"; what is typed is the rest of the line
                     int end = rest.StartsWith('"') ? rest.IndexOf('"', 1) + 1 : rest.IndexOf(' ') < 0 ? rest.Length : rest.IndexOf(' ');
+                    if (end == 0) throw new FormatException();   // a quote left open
                     string field = Unquote(rest[..end]), text = rest[end..].Trim();
                     var input = FindInput(field);
                     if (input is InputField f) { f.Select(); f.text = text; }
@@ -151,7 +152,7 @@ namespace Stratum.Example
         static Component Find(List<Component> xs, string target, Func<Component, IEnumerable<string>> words = null)
         {
             int n = 1, hash = target.LastIndexOf('#');
-            if (hash > 0 && int.TryParse(target[(hash + 1)..], out n)) target = target[..hash].Trim();
+            if (hash > 0 && int.TryParse(target[(hash + 1)..], out var k)) { n = k; target = target[..hash].Trim(); }
             words ??= c => c.GetComponentsInChildren<Text>().Where(t => t.enabled).Select(t => t.text);
             var ways = new Func<Component, bool>[]
             {
