@@ -197,11 +197,12 @@ namespace Stratum.Core
                     for (int k = 0; k <= (int)(Rand(24, wx, 0, wz) * 3); k++) Put(wx, h + 1 + k, wz, Blocks.SugarCane);
             }
 
-            // villages and trees reach across columns: each column draws its own part of them
+            // villages and trees reach across columns: each column draws its own part of them, and knows every village
+            // within 40 of a tree it draws part of, as the tree's own column does
             var villages = new List<(int x, int z)>();
             for (int rx = (ox - 80) >> 8; rx <= (ox + 96) >> 8; rx++)
                 for (int rz = (oz - 80) >> 8; rz <= (oz + 96) >> 8; rz++)
-                    if (Villages.In(rx, rz) is { } v && Math.Abs(v.x - ox - 8) < 48 && Math.Abs(v.z - oz - 8) < 48) villages.Add(v);
+                    if (Villages.In(rx, rz) is { } v && Math.Abs(v.x - ox - 8) < 52 && Math.Abs(v.z - oz - 8) < 52) villages.Add(v);
             foreach (var v in villages) Villages.Draw(v.x, v.z, (x, y, z, id) => Write(x, y, z, id, true));
 
             for (int gx = (ox - 3) / 6 - 1; gx <= (ox + 19) / 6; gx++)

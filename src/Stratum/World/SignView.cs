@@ -44,8 +44,8 @@ namespace Stratum.Game
                 var b = Blocks.Get(_world.Get(at.x, at.y, at.z));
                 bool sign = b.BaseId == Blocks.Sign, wall = b.BaseId == Blocks.WallSign;
                 bool had = _shown.ContainsKey(at);
-                if ((sign || wall) && !had) { Build(at); break; }          // appeared: draw it
-                if (!(sign || wall) && had) { Destroy(_shown[at]); _shown.Remove(at); break; }   // gone: hide it
+                if ((sign || wall) && !had) Build(at);          // appeared: draw it
+                if (!(sign || wall) && had) { Destroy(_shown[at]); _shown.Remove(at); }   // gone: hide it
             }
         }
 

@@ -494,7 +494,7 @@ namespace Stratum.Game
             Health -= amount;
             _sinceHurt = 0;
             Sfx.I?.Play("hurt", 0.8f);
-            Hurt?.Invoke(amount);
+            if (flinch) Hurt?.Invoke(amount);
             if (Health <= 0) { Health = 0; Died?.Invoke(); }
         }
 
