@@ -105,6 +105,12 @@ namespace Stratum.Game
             foreach (var id in new List<int>(_all.Keys)) Remove(id);
         }
 
+        void OnDestroy()
+        {
+            Destroy(_mat);
+            Destroy(_cube);
+        }
+
         public void Moved(int id, Vector3 pos, float yaw, float pitch, byte flags)
         {
             if (!_all.TryGetValue(id, out var a)) return;

@@ -128,6 +128,12 @@ namespace Stratum.Game
             _views.Clear();
         }
 
+        private void OnDestroy()
+        {
+            Destroy(_mat);
+            Destroy(_cube);
+        }
+
         /// <summary>Nearest living mob hit by the ray within reach.</summary>
         public bool Raycast(Vector3 o, Vector3 d, float reach, out int id, out float dist)
         {
