@@ -215,9 +215,19 @@ namespace Stratum.Core
                     if (h <= Sea || Rand(27, gx, 0, gz) >= dense || villages.Exists(v => Math.Abs(v.x - tx) < 40 && Math.Abs(v.z - tz) < 40)) continue;
                     int kind = b == Biome.Taiga || b == Biome.Tundra || b == Biome.Mountains ? 2 : b == Biome.BirchForest || b == Biome.Forest && Rand(28, gx, 0, gz) < 0.2f ? 1 : 0;
                     int bx = tx - ox, bz = tz - oz;
-                    if (bx >= 0 && bx < 16 && bz >= 0 && bz < 16 && !Blocks.Get(blocks[At(bx, h, bz)]).Solid) continue;
+                    if (bx >= 0 && bx < 16 && bz >= 0 && bz < 16 ? !Blocks.Get(blocks[At(bx, h, bz)]).Solid : h >= Sea + 2 && Cave(tx, h, tz)) continue;
                     Tree(kind, tx, h + 1, tz, Hash(29, tx, h, tz), Put);
                 }
+        }
+
+        /// <summary>Whether the caves open x,y,z, from the same samples and blending as Column carves them with.</summary>
+        bool Cave(int x, int y, int z)
+        {
+            float S(int c, int j, int dx, int dz) => Noise(10 + c, ((x & ~3) + dx) / 24f, j * 4 / 16f, ((z & ~3) + dz) / 24f);
+            float Gy(int c, int j) => L(L(S(c, j, 0, 0), S(c, j, 4, 0), (x & 3) / 4f), L(S(c, j, 0, 4), S(c, j, 4, 4), (x & 3) / 4f), (z & 3) / 4f);
+            float G(int c) => L(Gy(c, y >> 2), Gy(c, (y >> 2) + 1), (y & 3) / 4f);
+            float a = G(0), b = G(1);
+            return a * a + b * b < 0.006f + (y < 40 ? 0.003f : 0);
         }
 
         /// <summary>Draws a tree (0 oak, 1 birch, 2 spruce) standing at x,y,z; put decides what may be replaced.</summary>
