@@ -9,10 +9,10 @@ namespace Stratum.Game
     /// </summary>
     public sealed class Paint
     {
-        public const int S = 64, N = S;
+        public const int N = 64;
 
-        public readonly Color[] C = new Color[S * S];
-        public readonly float[] H = new float[S * S];
+        public readonly Color[] C = new Color[N * N];
+        public readonly float[] H = new float[N * N];
 
         readonly int _seed;
 
@@ -22,7 +22,7 @@ namespace Stratum.Game
             for (int i = 0; i < C.Length; i++) C[i] = Color.clear;
         }
 
-        public static int I(int x, int y) => (x & (S - 1)) + (y & (S - 1)) * S;
+        public static int I(int x, int y) => (x & (N - 1)) + (y & (N - 1)) * N;
 
         // ------------------------------------------------------------------
         // Noise with enforced integer periodicity: every sample lives on an
@@ -36,14 +36,14 @@ namespace Stratum.Game
             y = ((y % p) + p) % p;
             int a = x * 374761393 + y * 668265263 + _seed * int.MaxValue + oct * 1274126177;
             int b = (a ^ (int)((uint)a >> 13)) * 1274126177;
-            return (uint)((b ^ (int)((uint)b >> 16)) & 0xffff) / 65535f;
+            return ((b ^ (int)((uint)b >> 16)) & 0xffff) / 65535f;
         }
 
         /// <summary>Value noise with integer-periodic cells.</summary>
         public float V(float x, float y, int cells, int oct = 0)
         {
-            float px = x / S * cells;
-            float py = y / S * cells;
+            float px = x / N * cells;
+            float py = y / N * cells;
             int cx = Mathf.FloorToInt(px);
             int cy = Mathf.FloorToInt(py);
             float fx = px - cx;
@@ -53,9 +53,9 @@ namespace Stratum.Game
 
             float a = Lattice(cx, cy, cells, oct);
             float b = Lattice(cx + 1, cy, cells, oct);
-            float cScore = Lattice(cx, cy + 1, cells, oct);
+            float c = Lattice(cx, cy + 1, cells, oct);
             float d = Lattice(cx + 1, cy + 1, cells, oct);
-            return Mathf.Lerp(Mathf.Lerp(a, b, fx), Mathf.Lerp(cScore, d, fx), fy);
+            return Mathf.Lerp(Mathf.Lerp(a, b, fx), Mathf.Lerp(c, d, fx), fy);
         }
 
         public float Fbm(float x, float y, int cells, int octaves, float gain = 0.5f)
@@ -79,8 +79,8 @@ namespace Stratum.Game
             float sum = 0f, amp = 1f, norm = 0f;
             for (int k = 0; k < octaves; k++)
             {
-                float px = x / S * (cx << k);
-                float py = y / S * (cy << k);
+                float px = x / N * (cx << k);
+                float py = y / N * (cy << k);
                 int ix = Mathf.FloorToInt(px);
                 int iy = Mathf.FloorToInt(py);
                 float fx = px - ix;
@@ -115,7 +115,7 @@ namespace Stratum.Game
         /// </summary>
         public void Cells(float x, float y, int cells, out float f1, out float f2, out int id)
         {
-            float cell = (float)S / cells;
+            float cell = (float)N / cells;
             int cx = Mathf.FloorToInt(x / cell);
             int cy = Mathf.FloorToInt(y / cell);
             f1 = f2 = 1e9f;
@@ -155,9 +155,9 @@ namespace Stratum.Game
 
         public Color[] Normals(float strength)
         {
-            var n = new Color[S * S];
-            for (int y = 0; y < S; y++)
-                for (int x = 0; x < S; x++)
+            var n = new Color[N * N];
+            for (int y = 0; y < N; y++)
+                for (int x = 0; x < N; x++)
                 {
                     float dx = (H[I(x + 1, y)] - H[I(x - 1, y)]) * strength;
                     float dy = (H[I(x, y + 1)] - H[I(x, y - 1)]) * strength;

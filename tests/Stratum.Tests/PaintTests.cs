@@ -10,9 +10,9 @@ namespace Stratum.Tests
         public void NoisesRepeatAcrossTheTileEdge()
         {
             var p = new Paint(1234);
-            foreach (var (dx, dy) in new[] { (Paint.S, 0), (0, Paint.S), (Paint.S, Paint.S) })
-                for (float y = 0.25f; y < Paint.S; y += 6.5f)
-                    for (float x = 0.5f; x < Paint.S; x += 5.25f)
+            foreach (var (dx, dy) in new[] { (Paint.N, 0), (0, Paint.N), (Paint.N, Paint.N) })
+                for (float y = 0.25f; y < Paint.N; y += 6.5f)
+                    for (float x = 0.5f; x < Paint.N; x += 5.25f)
                     {
                         Assert.Equal(p.V(x, y, 5), p.V(x + dx, y + dy, 5), 1e-5f);
                         Assert.Equal(p.Fbm(x, y, 3, 4), p.Fbm(x + dx, y + dy, 3, 4), 1e-5f);
