@@ -14,7 +14,7 @@ namespace Stratum.Game
             Good = new Color(0.5f, 0.86f, 0.45f), Bad = new Color(0.88f, 0.42f, 0.35f), PanelCol = new Color(0.08f, 0.09f, 0.11f, 0.94f);
         static readonly Color Secondary = new Color(0.15f, 0.16f, 0.19f, 0.95f), OnAccent = new Color(0.12f, 0.08f, 0.04f);
 
-        public static readonly Sprite White = Rounded(4, 0), Circle = Rounded(64, 32), Round = Circle, RoundSmall = Rounded(32, 10);
+        public static readonly Sprite White = Rounded(4, 0), Circle = Rounded(64, 32), RoundSmall = Rounded(32, 10);
         public static readonly Font Font = Font.CreateDynamicFontFromOSFont("Arial", 32);
 
         // A white square with corners of radius r, sliced so the corners keep their size however big the panel.

@@ -102,7 +102,7 @@ public sealed class VoiceChat : MonoBehaviour
 
         var pill = UIKit.Panel(_ui, "Pill", new Color(0, 0, 0, 0.45f), UIKit.RoundSmall);
         UIKit.Place(pill.rectTransform, 0, 1, 0, 0, 230, 44);
-        _dot = UIKit.Panel(pill.transform, "Dot", new Color(0.95f, 0.3f, 0.25f), UIKit.Round);
+        _dot = UIKit.Panel(pill.transform, "Dot", new Color(0.95f, 0.3f, 0.25f), UIKit.Circle);
         UIKit.Place(_dot.rectTransform, 0, 0.5f, 14, 0, 18, 18);
         _status = UIKit.Shadowed(UIKit.Label(pill.transform, "Talking", 24, Color.white,
             TextAnchor.MiddleLeft, FontStyle.Bold), 1f);
@@ -132,7 +132,7 @@ public sealed class VoiceChat : MonoBehaviour
             if (s.Src == null) continue;
             s.Src.Play();
             s.LastPos = 0; s.Played = 0; s.Cleared = 0;
-            s.Write = 1280;                          // a little ahead of the playhead
+            s.Write = Jitter;                          // a little ahead of the playhead
         }
     }
 
@@ -357,7 +357,7 @@ public sealed class VoiceChat : MonoBehaviour
         s.Src.priority = 16;
         s.Src.volume = Settings.VoiceVolume;
         s.Src.Play();
-        s.LastPos = 0; s.Played = 0; s.Write = 1280;
+        s.LastPos = 0; s.Played = 0; s.Write = Jitter;
         _speakers[id] = s;
         return s;
     }
