@@ -82,7 +82,7 @@ namespace Stratum.Tests
             avatars.Moved(3, p, 90, 0, 0);
             Run(0.1f);
             Assert.Equal(new[] { "Flames" }, Children(creatures));
-            avatars.Moved(3, p, 90, 0, Wire.Flags.RidingPillar);
+            avatars.Moved(3, p, 90, 0, Wire.Flags.RidingCart);
             Run(0.1f);
             Assert.Equal(new[] { "Flames", "MountPillar" }, Children(creatures));
         }

@@ -6,7 +6,7 @@ namespace Stratum.Core
         /// <summary>Bits of how a player looks, sent with their position.</summary>
         public static class Flags
         {
-            public const int Swing = 1, Still = 2, Crouch = 4, RidingBoat = 8, RidingPillar = 16;
+            public const int Swing = 1, Still = 2, Crouch = 4, RidingBoat = 8, RidingCart = 16;
         }
     }
 }

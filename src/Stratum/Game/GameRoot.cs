@@ -308,7 +308,7 @@ namespace Stratum.Game
             var p = _player;
             var (feet, v) = (p.Feet, p.Velocity);
             int flags = (_swing ? Wire.Flags.Swing : 0) | (v.x * v.x + v.z * v.z < .01f || p.Flying ? Wire.Flags.Still : 0) | (p.Sneaking ? Wire.Flags.Crouch : 0)
-                | (p.Riding == MobKind.Boat ? Wire.Flags.RidingBoat : p.Riding == MobKind.Minecart ? Wire.Flags.RidingPillar : 0);
+                | (p.Riding == MobKind.Boat ? Wire.Flags.RidingBoat : p.Riding == MobKind.Minecart ? Wire.Flags.RidingCart : 0);
             _net.Send(new Packet(Msg.Move).F32(feet.x).F32(feet.y).F32(feet.z).F32(p.Yaw).F32(p.Pitch).U8((byte)flags));
             (_moveIn, _swing) = (0.1f, false);
         }

@@ -130,7 +130,7 @@ namespace Stratum.Game
         }
 
         /// <summary>
-        /// Every player riding a boat or a pillar gets a mount drawn under them. The
+        /// Every player riding a boat or a cart gets a mount drawn under them. The
         /// mount's negative id keeps it apart from the ids of real mobs.
         /// </summary>
         public void Rides(List<MobState> into)
@@ -138,8 +138,8 @@ namespace Stratum.Game
             foreach (var a in _all.Values)
             {
                 bool boat = (a.Flags & Wire.Flags.RidingBoat) != 0;
-                bool pillar = (a.Flags & Wire.Flags.RidingPillar) != 0;
-                if (!boat && !pillar) continue;
+                bool cart = (a.Flags & Wire.Flags.RidingCart) != 0;
+                if (!boat && !cart) continue;
                 into.Add(new MobState
                 {
                     Id = -1000 - a.Id,
@@ -171,9 +171,9 @@ namespace Stratum.Game
             bool crouch = (a.Flags & Wire.Flags.Crouch) != 0;
             bool still = (a.Flags & StillFlag) != 0;
             bool mountBoat = (a.Flags & Wire.Flags.RidingBoat) != 0;
-            bool mountPillar = (a.Flags & Wire.Flags.RidingPillar) != 0;
-            bool mounted = mountBoat || mountPillar;
-            a.Root.position = a.Pos + Vector3.up * (mountBoat ? -0.25f : mountPillar ? 0f : 0f);
+            bool mountCart = (a.Flags & Wire.Flags.RidingCart) != 0;
+            bool mounted = mountBoat || mountCart;
+            a.Root.position = a.Pos + Vector3.up * (mountBoat ? -0.25f : mountCart ? 0f : 0f);
             a.Root.rotation = Quaternion.Euler(0f, a.Yaw, 0f);
             a.Body.localRotation = Quaternion.Euler(crouch ? 22 : 0, 0, 0);
             a.Head.localRotation = Quaternion.Euler(Mathf.Clamp(a.Pitch, -60, 60), 0, 0);
@@ -203,15 +203,15 @@ namespace Stratum.Game
             if (World != null)
             {
                 bool any = false;
-                float bl = 0f, sun = 0f;
+                float sky = 0f, block = 0f;
                 for (int i = 0; i < 2; i++)
                 {
                     var at = a.Pos + Vector3.up * (i == 0 ? 0.5f : 1.5f);
                     if (World.LightAt(Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.y),
-                                      Mathf.FloorToInt(at.z), out float b, out float s))
-                    { any = true; bl = Mathf.Max(bl, b); sun = Mathf.Max(sun, s); }
+                                      Mathf.FloorToInt(at.z), out float s, out float b))
+                    { any = true; sky = Mathf.Max(sky, s); block = Mathf.Max(block, b); }
                 }
-                if (any) target = new Vector2(bl, sun);
+                if (any) target = new Vector2(sky, block);
             }
             a.Light = dt <= 0f ? target : Vector2.Lerp(a.Light, target, 1f - Mathf.Exp(-dt * 6f));
 
@@ -252,7 +252,7 @@ namespace Stratum.Game
             foreach (char ch in name) h = (h ^ ch) * 16777619;
             float hue = (h % 360) / 360f;
             var shirt = Color.HSVToRGB(hue, 0.55f, 0.62f);
-            var trouser = Color.HSVToRGB(hue, 0.62f, 0.42f);
+            var hair = Color.HSVToRGB(hue, 0.62f, 0.42f);
             var accent = Color.HSVToRGB((hue + 0.10f) % 1f, 0.35f, 0.85f);
             var skins = new[]
             {
@@ -278,8 +278,8 @@ namespace Stratum.Game
 
             a.Head = Pivot(a.Body, "Head", new Vector3(0, 0.74f, 0));
             Box(a.Head, new Vector3(0, 0.24f, 0), new Vector3(0.44f, 0.44f, 0.44f), skin, parts, cols);
-            Box(a.Head, new Vector3(0, 0.30f, 0.03f), new Vector3(0.50f, 0.38f, 0.44f), trouser, parts, cols); // hair
-            Box(a.Head, new Vector3(0, 0.50f, 0), new Vector3(0.50f, 0.08f, 0.50f), trouser, parts, cols);
+            Box(a.Head, new Vector3(0, 0.30f, 0.03f), new Vector3(0.50f, 0.38f, 0.44f), hair, parts, cols); // hair
+            Box(a.Head, new Vector3(0, 0.50f, 0), new Vector3(0.50f, 0.08f, 0.50f), hair, parts, cols);
             Box(a.Head, new Vector3(-0.10f, 0.25f, -0.225f), new Vector3(0.07f, 0.07f, 0.01f), eye, parts, cols);
             Box(a.Head, new Vector3(0.10f, 0.25f, -0.225f), new Vector3(0.07f, 0.07f, 0.01f), eye, parts, cols);
 
