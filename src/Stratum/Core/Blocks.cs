@@ -8,7 +8,6 @@ namespace Stratum.Core
     /// <summary>A block's material, which picks its dig, break, place and step sounds.</summary>
     public enum Sound { Stone, Earth, Wood, Metal, Gravel, Snow, Glass, Plant, Fabric }
 
-    /// <summary>Integers, not an enum: the code compares Fluid with plain numbers too.</summary>
     public static class FluidKind
     {
         public const int None = 0, Water = 1, Lava = 2;
@@ -186,7 +185,7 @@ namespace Stratum.Core
                         DropN = f[6].Contains('*') ? int.Parse(f[6].Split('*')[1]) : 1,
                         Chance = f[6].Contains('%') ? int.Parse(f[6].Split('%')[1]) / 100f : 1,
                         Solid = !flags.Contains('n'), Opaque = !flags.Contains('t'), Climb = flags.Contains('c'), Sway = flags.Contains('w'),
-                        Container = flags.Contains('x'), Fluid = flags.Contains('W') ? FluidKind.Water : flags.Contains('L') ? FluidKind.Lava : 0,
+                        Container = flags.Contains('x'), Fluid = flags.Contains('W') ? FluidKind.Water : flags.Contains('L') ? FluidKind.Lava : FluidKind.None,
                         Shape = (Shape)("+T_|#sb".IndexOf(flags.FirstOrDefault(c => "+T_|#sb".Contains(c))) + 1),
                         Light = f.Length > 8 ? int.Parse(f[8]) : 0,
                     };

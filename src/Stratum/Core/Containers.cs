@@ -75,7 +75,7 @@ namespace Stratum.Core
                         {
                             if (Math.Max(Math.Abs(dx), Math.Max(Math.Abs(dy), Math.Abs(dz))) != r || y + dy < 1 || y + dy > 255) continue;
                             var d = Blocks.Get(get(x + dx, y + dy, z + dz));
-                            if (d.Container || d.Id == 0 || d.Fluid != 0 || d.Shape == Shape.Cross) return (x + dx, y + dy, z + dz);
+                            if (d.Container || d.Id == Blocks.Air || d.Fluid != FluidKind.None || d.Shape == Shape.Cross) return (x + dx, y + dy, z + dz);
                         }
                 }
             return (x, y, z);

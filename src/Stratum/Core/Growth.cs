@@ -65,7 +65,7 @@ namespace Stratum.Core
             WorldGen.Tree(sapling - Blocks.OakSapling, x, y, z, (uint)_r.Next(), (px, py, pz, id) =>
             {
                 byte was = _get(px, py, pz); var d = Blocks.Get(was);
-                if (py < WorldGen.Height && (was == Blocks.Air || d.Sway || d.Shape != Shape.Cube && d.Fluid == 0 && !d.Solid)) _set(px, py, pz, id);
+                if (py < WorldGen.Height && (was == Blocks.Air || d.Sway || d.Shape != Shape.Cube && d.Fluid == FluidKind.None && !d.Solid)) _set(px, py, pz, id);
             });
         }
 

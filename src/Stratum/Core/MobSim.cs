@@ -94,7 +94,7 @@ namespace Stratum.Core
         bool Free(int x, int y, int z) { var b = Blocks.Get(Get(x, y, z)); return !b.Solid && b.Fluid == FluidKind.None; }
         bool OpenSky(int x, int y, int z)
         {
-            for (; y < 256; y++) if (Blocks.Get(_get(x, y, z)).Opaque) return false;
+            for (; y < WorldGen.Height; y++) if (Blocks.Get(_get(x, y, z)).Opaque) return false;
             return true;
         }
 

@@ -171,7 +171,7 @@ namespace Stratum.Core
                 int x = wx - ox, z = wz - oz;
                 if (x < 0 || x > 15 || z < 0 || z > 15 || y < 1 || y >= Height) return;
                 var d = Blocks.Get(blocks[At(x, y, z)]);
-                if (force || blocks[At(x, y, z)] == Blocks.Air || d.Sway || d.Shape != Shape.Cube && d.Fluid == 0) blocks[At(x, y, z)] = id;
+                if (force || blocks[At(x, y, z)] == Blocks.Air || d.Sway || d.Shape != Shape.Cube && d.Fluid == FluidKind.None) blocks[At(x, y, z)] = id;
             }
 
             // plants on the ground, cacti and cane

@@ -66,7 +66,7 @@ namespace Stratum.Game
         byte At(Vector3Int c) => World.Get(c.x, c.y, c.z);
         void Set(Vector3Int c, byte id) => World.Set(c.x, c.y, c.z, id);
         static int Level(ItemDef d, char kind) => d?.Enchants?.GetValueOrDefault(kind) ?? 0;
-        static bool Soft(byte b) => b == Blocks.Air || b == Blocks.TallGrass || b == Blocks.Fern || Blocks.Get(b).Fluid != 0;
+        static bool Soft(byte b) => b == Blocks.Air || b == Blocks.TallGrass || b == Blocks.Fern || Blocks.Get(b).Fluid != FluidKind.None;
         static Vector3Int Side(int s) => new Vector3Int(Rails.DX[s], 0, Rails.DZ[s]);
         // Where a front looks: toward -z turned by its facing, the side across from the facing's.
         static Vector3Int Front(int f) => Side((f + 2) & 3);
@@ -92,7 +92,7 @@ namespace Stratum.Game
                 int a = next[0] < next[1] ? (next[0] < next[2] ? 0 : 2) : next[1] < next[2] ? 1 : 2;
                 // flat and low blocks are hit only where the ray comes down to them, on their top
                 float top = hit.y + (def.Shape == Shape.Flat ? 0.2f : def.Shape == Shape.Low ? 0.5f : 1), y0 = o.y + d.y * dist;
-                if (def.Id != 0 && (fluids || def.Fluid == 0) && Mathf.Min(y0, o.y + d.y * next[a]) < top)
+                if (def.Id != Blocks.Air && (fluids || def.Fluid == FluidKind.None) && Mathf.Min(y0, o.y + d.y * next[a]) < top)
                 {
                     if (y0 > top) { face = Up; dist = (top - o.y) / d.y; }   // met on its top, past a creature above it
                     return true;

@@ -117,7 +117,7 @@ namespace Stratum.Game
             c.B[i] = id;
             c.Unsaved = c.Dirty = true;
             var d = Blocks.Get(id);
-            if (id != 0) c.Top = Math.Max(c.Top, y);
+            if (id != Blocks.Air) c.Top = Math.Max(c.Top, y);
             c.Lights[y >> 4] += (d.Light > 0 ? 1 : 0) - (Blocks.Get(old).Light > 0 ? 1 : 0);
             if (d.Opaque && y > c.Sky[s]) c.Sky[s] = y;
             else if (!d.Opaque && y == c.Sky[s]) while (--c.Sky[s] >= 0 && !Blocks.Get(c.B[(s << 8) + c.Sky[s]]).Opaque) { }
@@ -335,7 +335,7 @@ namespace Stratum.Game
                     for (int y = 0, i = WorldGen.At(x, 0, z); y <= c.Top; y++, i++)
                     {
                         byte b = c.B[i];
-                        if (b == 0) continue;
+                        if (b == Blocks.Air) continue;
                         var d = Blocks.Get(b);
                         var p = new Vector3(x, y, z);
                         switch (d.Shape)
