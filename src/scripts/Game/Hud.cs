@@ -137,7 +137,7 @@ namespace Stratum.Game
         {
             if (!World.Top(wx, wz, out h, out byte id)) { h = -1; return new Color32(214, 200, 160, 255); }
             var def = Blocks.Get(id);
-            if (def.Fluid == 1)
+            if (def.Fluid == FluidKind.Water)
             {
                 int depth = 0;
                 while (depth < 12 && Blocks.IsWater(World.Get(wx, h - depth - 1, wz))) depth++;
@@ -165,8 +165,8 @@ namespace Stratum.Game
                     Color32 c = MapColour(wx, wz, out int h);
                     if (h >= 0)
                     {
-                        World.Top(wx, wz - 2, out int left, out _);
-                        float shade = h > left ? 1.12f : h < left ? 0.82f : 1;
+                        World.Top(wx, wz - MapScale, out int south, out _);
+                        float shade = h > south ? 1.12f : h < south ? 0.82f : 1;
                         c = new Color32((byte)Mathf.Min(255, c.r * shade), (byte)Mathf.Min(255, c.g * shade), (byte)Mathf.Min(255, c.b * shade), 255);
                     }
                     _mapPx[i + row * MapSize] = c;
@@ -175,8 +175,8 @@ namespace Stratum.Game
             _mapTex.SetPixels32(_mapPx); _mapTex.Apply();
             // Your marker, turned to face where you're looking, and everyone else.
             Vector2 area = _mapMarks.rect.size;
-            Vector2 ToMap(Vector3 w) => new Vector2((w.x - x0) / (float)(MapSize * MapScale) * area.x - area.x / 2,
-                                                    (w.z - z0) / (float)(MapSize * MapScale) * area.y - area.y / 2);
+            Vector2 ToMap(Vector3 w) => new Vector2((w.x - x0) / (MapSize * MapScale) * area.x - area.x / 2,
+                                                    (w.z - z0) / (MapSize * MapScale) * area.y - area.y / 2);
             _mapYou.anchoredPosition = ToMap(P.Feet);
             _mapYou.localRotation = Quaternion.Euler(0, 0, -yaw);
 
@@ -458,9 +458,9 @@ namespace Stratum.Game
             // The bar sits behind whatever the log is worth, not behind nine fixed rows of nothing.
             if (_chatBack.gameObject.activeSelf)
             {
-                float lines = Mathf.Min(_chatText.preferredHeight, 400);
+                float height = Mathf.Min(_chatText.preferredHeight, 400);
                 _chatBack.rectTransform.anchoredPosition = new Vector2(0, 58);
-                _chatBack.rectTransform.sizeDelta = new Vector2(0, lines + 18);
+                _chatBack.rectTransform.sizeDelta = new Vector2(0, height + 18);
             }
         }
 
@@ -581,15 +581,15 @@ namespace Stratum.Game
 
         void MobInfo(bool show)
         {
-            bool on = show && Act.HasMob && Act.Creatures != null && Act.Creatures.TryGet(Act.TargetMob, out var t);
-            MobState t2 = default;
-            if (on) Act.Creatures.TryGet(Act.TargetMob, out t2);
+            bool on = show && Act.HasMob && Act.Creatures != null && Act.Creatures.TryGet(Act.TargetMob, out _);
+            MobState mob = default;
+            if (on) Act.Creatures.TryGet(Act.TargetMob, out mob);
             _mobName.gameObject.SetActive(on);
             _mobBack.gameObject.SetActive(on);
             if (on)
             {
-                _mobName.text = MobSim.Def(t2.Kind).Name;
-                _mobBar.rectTransform.anchorMax = new Vector2(Mathf.Max(0.001f, t2.Health), 1);
+                _mobName.text = MobSim.Def(mob.Kind).Name;
+                _mobBar.rectTransform.anchorMax = new Vector2(Mathf.Max(0.001f, mob.Health), 1);
             }
 
             // The boss, if one is within 80 blocks.
@@ -1042,8 +1042,7 @@ namespace Stratum.Game
                 Place(req.rectTransform, 0, 1, 88, -46, 380, 30);
                 if (sta)
                 {
-                    var r2 = r;
-                    var make = UIKit.Button(row.transform, "MAKE", () => Craft(r2), 22, ok);
+                    var make = UIKit.Button(row.transform, "MAKE", () => Craft(r), 22, ok);
                     make.interactable = ok;
                     Place(make.transform as RectTransform, 1, 0.5f, -12, 0, 110, 52);
                 }
