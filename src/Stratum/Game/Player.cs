@@ -127,9 +127,9 @@ namespace Stratum.Game
             }
             if (!Creative) Flying = false;
 
-            Vector3 camera = Quaternion.Euler(0, Yaw, 0) * Vector3.forward;
+            Vector3 forward = Quaternion.Euler(0, Yaw, 0) * Vector3.forward;
             Vector3 strafe = Quaternion.Euler(0, Yaw, 0) * Vector3.right;
-            Vector3 wish = camera * move.y + strafe * move.x;
+            Vector3 wish = forward * move.y + strafe * move.x;
 
             // Minecraft: sprint must be held (no toggle); needs forward input; sneak overrides it
             Sprinting = sprintKey && move.y > 0.1f && !Sneaking && (Food > 6 || Creative);
@@ -180,7 +180,7 @@ namespace Stratum.Game
                 {
                     Velocity.y = JumpSpeed;
                     Exhaustion += Sprinting ? 0.2f : 0.05f; // jump exhaustion
-                    if (Sprinting) { Velocity.x += camera.x * 1.2f; Velocity.z += camera.z * 1.2f; }
+                    if (Sprinting) { Velocity.x += forward.x * 1.2f; Velocity.z += forward.z * 1.2f; }
                 }
                 if (OnLadder)
                 {
@@ -208,7 +208,7 @@ namespace Stratum.Game
                 {
                     _stepDist = 0;
                     byte under = World.Get(fx, Mathf.FloorToInt(Feet.y - 0.2f), fz);
-                    if (under != 0) Sfx.I?.Block("step", under, Sneaking ? 0.25f : 0.5f);
+                    if (under != Blocks.Air) Sfx.I?.Block("step", under, Sneaking ? 0.25f : 0.5f);
                 }
                 if (Settings.ViewBob) _bob += horiz * dt * 1.9f;
             }
@@ -322,13 +322,13 @@ namespace Stratum.Game
             var dir = new Vector3(Rails.DX[to] - Rails.DX[_railFrom], 0, Rails.DZ[to] - Rails.DZ[_railFrom]).normalized;
             // a slope pulls: heading toward the raised end slows, away from it speeds up
             if (slope >= 0) RideSpeed += ((slope == to) ? -1 : 1) * 6f * dt;
-            var man = Quaternion.Euler(0, Yaw, 0) * Vector3.forward;
-            if (Mathf.Abs(RideSpeed) < 3.5f) RideSpeed += Vector3.Dot(man, dir) * move.y * 4f * dt;
+            var facing = Quaternion.Euler(0, Yaw, 0) * Vector3.forward;
+            if (Mathf.Abs(RideSpeed) < 3.5f) RideSpeed += Vector3.Dot(facing, dir) * move.y * 4f * dt;
             if (Rails.Booster(rail))
             {
                 bool pulse = Powered == null || Powered(_railCell.x, _railCell.y, _railCell.z);
                 if (pulse) // push it along in its own direction of travel
-                    RideSpeed = Mathf.Abs(RideSpeed) < 0.05f ? 0.5f * Mathf.Sign(Vector3.Dot(man, dir) + 0.001f)
+                    RideSpeed = Mathf.Abs(RideSpeed) < 0.05f ? 0.5f * Mathf.Sign(Vector3.Dot(facing, dir) + 0.001f)
                         : RideSpeed + Mathf.Sign(RideSpeed) * 18f * dt;
                 else RideSpeed *= Mathf.Exp(-dt * 6f);
             }
@@ -341,9 +341,9 @@ namespace Stratum.Game
             int safety = 0;
             while (_railT >= 1f && safety++ < 4)
             {
-                var (a2, b2, _2) = Rails.Ends(rail);
+                var (a2, b2, slope2) = Rails.Ends(rail);
                 int nextFrom = _railFrom == a2 ? b2 : a2;
-                var nextCell = new Vector3Int(_railCell.x + Rails.DX[nextFrom], _railCell.y + (_2 == nextFrom ? 1 : 0), _railCell.z + Rails.DZ[nextFrom]);
+                var nextCell = new Vector3Int(_railCell.x + Rails.DX[nextFrom], _railCell.y + (slope2 == nextFrom ? 1 : 0), _railCell.z + Rails.DZ[nextFrom]);
                 byte nextRail = World.Get(nextCell.x, nextCell.y, nextCell.z);
                 if (!Rails.Is(nextRail) && Rails.Is(World.Get(nextCell.x, nextCell.y - 1, nextCell.z)))
                 { nextCell.y -= 1; nextRail = World.Get(nextCell.x, nextCell.y, nextCell.z); }
@@ -357,10 +357,10 @@ namespace Stratum.Game
                 _railCell = nextCell; _railFrom = enter; rail = nextRail;
             }
             var (tx, ty, tz) = Rails.Along(rail, _railFrom, Mathf.Clamp01(_railT));
-            var ahead = Rails.Along(rail, _railFrom, Mathf.Clamp01(_railT - 0.05f));
+            var back = Rails.Along(rail, _railFrom, Mathf.Clamp01(_railT - 0.05f));
             var fwd = Rails.Along(rail, _railFrom, Mathf.Clamp01(_railT + 0.05f));
-            float bank = Mathf.Atan2(fwd.Item1 - ahead.Item1, fwd.Item3 - ahead.Item3) * Mathf.Rad2Deg;
-            if (Mathf.Abs(fwd.Item1 - ahead.Item1) + Mathf.Abs(fwd.Item3 - ahead.Item3) > 0.001f) RideYaw = bank;
+            float heading = Mathf.Atan2(fwd.Item1 - back.Item1, fwd.Item3 - back.Item3) * Mathf.Rad2Deg;
+            if (Mathf.Abs(fwd.Item1 - back.Item1) + Mathf.Abs(fwd.Item3 - back.Item3) > 0.001f) RideYaw = heading;
             var target = new Vector3(_railCell.x + tx, _railCell.y + ty, _railCell.z + tz);
             Velocity = (target - Feet) / Mathf.Max(dt, 0.001f);
             Feet = target;
@@ -509,7 +509,7 @@ namespace Stratum.Game
         byte CollideGet(int x, int y, int z)
         {
             if (y < 0) return Blocks.Bedrock; // the solid bottom layer
-            if (y >= 256) return 0;
+            if (y >= WorldGen.Height) return Blocks.Air;
             if (!World.IsReady(x, z)) return Blocks.Bedrock; // not built there yet
             return World.Get(x, y, z);
         }
