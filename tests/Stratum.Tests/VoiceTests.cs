@@ -9,7 +9,7 @@ namespace Stratum.Tests
         [Fact]
         public void SpeechKeepsItsShapeAndLevelThroughEncodeAndDecode()
         {
-            // a sung vowel: harmonics of a wobbling 140Hz pitch, the 3rd and 4th loudest like a formant
+            // a sung vowel: harmonics of a wobbling 140Hz pitch, the 3rd and 4th doubled like a formant
             var x = new float[640 * 6];
             double ph = 0;
             for (int i = 0; i < x.Length; i++)

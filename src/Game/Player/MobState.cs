@@ -7,11 +7,11 @@ namespace Stratum.Game
     // how much life it has, and one free byte.
     public struct MobState
     {
-        public int Id;                    // player number
+        public int Id;                    // mob id
         public MobKind Kind;              // which body
         public Vector3 Pos;               // feet
         public float Yaw, Pitch;          // looking direction
-        public byte Flags;                // MobAppearance bits
+        public byte Flags;                // MobFlags bits
         public float Health;
         public byte More;                 // meaning depends on the use
     }

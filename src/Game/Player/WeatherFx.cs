@@ -94,15 +94,15 @@ namespace Stratum.Game
             if (rain > 0.3f && !dry && _player != null && _player.Burning > 0f)
             {
                 var f = _player.Feet; int fx = Mathf.FloorToInt(f.x), fz = Mathf.FloorToInt(f.z), fy = Mathf.FloorToInt(f.y);
-                bool covered = Roof(fx, fz, fy + 40, fy + 1) <= fy + 1;
-                if (covered) _player.Burning = 0f;
+                bool exposed = Roof(fx, fz, fy + 40, fy + 1) <= fy + 1;
+                if (exposed) _player.Burning = 0f;
             }
 
             // streaks around the head, each living until it reaches the first roof below it
             if (rain > 0.02f && !dry && !_sky.Underwater)
             {
-                float wx = (cold ? 700f : 1600f) * rain;
-                _carry += wx * dt;
+                float rate = (cold ? 700f : 1600f) * rain;
+                _carry += rate * dt;
                 int emit = Mathf.Min(200, (int)_carry); _carry -= emit;
                 float fall = cold ? 2.2f : 16f;
                 for (int i = 0; i < emit; i++)

@@ -161,8 +161,8 @@ namespace Stratum.Game
                 case Tex.RedDust: Dust(p, Hex(0x6A0E0A), Hex(0x3A0604)); return 0.5f;
                 case Tex.RedDustGlow: Dust(p, Hex(0xFF3A1A), Hex(0xB81208)); return 0.5f;
                 case Tex.Lever: LeverTex(p); return 2f;
-                case Tex.RedTorchOn: SparkTorchTex(p, true); return 1f;
-                case Tex.RedTorchOff: SparkTorchTex(p, false); return 1f;
+                case Tex.RedTorchOn: RedTorchTex(p, true); return 1f;
+                case Tex.RedTorchOff: RedTorchTex(p, false); return 1f;
                 case Tex.LampOff: Lamp(p, false); return 3f;
                 case Tex.LampOn: Lamp(p, true); return 3f;
                 case Tex.RepeaterOff: RepeaterTex(p, false); return 2f;
@@ -592,7 +592,7 @@ namespace Stratum.Game
         /// <summary>Vertical boards with a dark rim; the lower half braced and handled, the upper half glazed.</summary>
         static void Door(Paint p, bool upper)
         {
-            Color wood = Hex(0xA27A48), glass = Hex(0x5E4126);
+            Color wood = Hex(0xA27A48), trim = Hex(0x5E4126);
             for (int y = 0; y < Paint.N; y++) for (int x = 0; x < Paint.N; x++)
             {
                 int col = x / 16;
@@ -603,14 +603,14 @@ namespace Stratum.Game
                 if (x % 16 == 0) { c = Paint.Mul(wood, 0.5f); h = 0.05f; }
                 // an edge border so the door reads against the air around it
                 bool rim = x < 5 || x > 58 || (upper ? y > 58 : y < 5 || y > 59);
-                if (rim) { c = Paint.Mul(glass, 0.9f + grain * 0.2f); h = 0.9f; }
+                if (rim) { c = Paint.Mul(trim, 0.9f + grain * 0.2f); h = 0.9f; }
                 if (!upper)
                 {
                     // a diagonal knob-side brace shape, pale enough to see
                     float edge = Mathf.Abs((x - 5) - (y - 5) * 54f / 50f);
-                    if (y > 5 && y < 56 && edge < 3.2f && !rim) { c = Paint.Mul(glass, 1.1f); h = 0.8f; }
+                    if (y > 5 && y < 56 && edge < 3.2f && !rim) { c = Paint.Mul(trim, 1.1f); h = 0.8f; }
                     // handle near the edge, metal and proud
-                    if (y >= 54 && y <= 58) { c = Paint.Mul(glass, 1.05f); h = 0.85f; }
+                    if (y >= 54 && y <= 58) { c = Paint.Mul(trim, 1.05f); h = 0.85f; }
                     if (x >= 50 && x <= 55 && y >= 58 && y <= 63) { c = Hex(0x3A3A40); h = 1f; }
                 }
                 else
@@ -619,8 +619,8 @@ namespace Stratum.Game
                     bool inWindow = x >= 10 && x <= 53 && y >= 10 && y <= 53;
                     bool pane = Mathf.Abs(x - 31.5f) < 2.5f || Mathf.Abs(y - 31.5f) < 2.5f;
                     if (inWindow && !pane) { c = new Color(0.75f, 0.85f, 0.9f, 0f); h = 0f; }
-                    else if (inWindow && pane) { c = Paint.Mul(glass, 1.1f); h = 0.8f; }
-                    if (y >= 5 && y <= 9 && x > 5 && x < 58) { c = Paint.Mul(glass, 1.05f); h = 0.85f; }
+                    else if (inWindow && pane) { c = Paint.Mul(trim, 1.1f); h = 0.8f; }
+                    if (y >= 5 && y <= 9 && x > 5 && x < 58) { c = Paint.Mul(trim, 1.05f); h = 0.85f; }
                 }
                 c.a = c.a == 0f ? 0f : 1f;
                 p.Set(x, y, c, h);
@@ -645,7 +645,7 @@ namespace Stratum.Game
 
         static void Ladder(Paint p)
         {
-            Color rim = Hex(0x9C7446);
+            Color wood = Hex(0x9C7446);
             for (int y = 0; y < Paint.N; y++) for (int x = 0; x < Paint.N; x++)
             {
                 bool rail = (x >= 6 && x <= 13) || (x >= Paint.N - 14 && x <= Paint.N - 7);
@@ -654,7 +654,7 @@ namespace Stratum.Game
                 float grain = rail ? p.Streak(y, x, 2, 12, 3) : p.Streak(x, y, 2, 12, 3);
                 float edge = rail ? Mathf.Min(x - (x < 32 ? 6 : Paint.N - 14), (x < 32 ? 13 : Paint.N - 7) - x)
                                   : Mathf.Min(y % 16 - 5, 9 - (y % 16));
-                Color c = Paint.Mul(rim, (0.75f + grain * 0.3f) * (edge < 1f ? 0.7f : 1f));
+                Color c = Paint.Mul(wood, (0.75f + grain * 0.3f) * (edge < 1f ? 0.7f : 1f));
                 c.a = 1f;
                 p.Set(x, y, c, rail ? 0.9f : 0.7f);
             }
@@ -712,7 +712,7 @@ namespace Stratum.Game
             }
         }
 
-        static void SparkTorchTex(Paint p, bool lit)
+        static void RedTorchTex(Paint p, bool lit)
         {
             for (int y = 0; y < Paint.N; y++) for (int x = 0; x < Paint.N; x++) p.Set(x, y, new Color(0, 0, 0, 0), 0f);
             for (int y = 0; y < 40; y++) for (int x = 28; x < 36; x++)
@@ -1214,12 +1214,12 @@ namespace Stratum.Game
             {
                 float n = p.Fbm(x, y, 4, 4);
                 p.Cells(x, y, 6, out float d1, out float d2, out int c);
-                float edge = p.Hash(c, 3);
+                float shade = p.Hash(c, 3);
                 float glass = Mathf.Clamp01((d2 - d1) / 2.5f);
-                Color col = Color.Lerp(Hex(0x0C0814), Hex(0x2A1E3E), edge * 0.6f + n * 0.4f);
+                Color col = Color.Lerp(Hex(0x0C0814), Hex(0x2A1E3E), shade * 0.6f + n * 0.4f);
                 if (glass < 0.4f) col = Color.Lerp(Hex(0x5A4A7A), col, glass / 0.4f);
                 col.a = 1f;
-                p.Set(x, y, col, edge * 0.7f + glass * 0.3f);
+                p.Set(x, y, col, shade * 0.7f + glass * 0.3f);
             }
         }
 

@@ -126,7 +126,7 @@ public sealed class NetClient : IDisposable
     {
         var buf = new byte[64 << 10];
         var framer = new Framer();
-        var frame = new System.Collections.Generic.List<byte[]>();
+        var frames = new System.Collections.Generic.List<byte[]>();
         try
         {
             while (_closed == 0)
@@ -134,9 +134,9 @@ public sealed class NetClient : IDisposable
                 int n = _stream.Read(buf, 0, buf.Length);
                 if (n <= 0) { Fail("The server closed the connection."); return; }
                 Interlocked.Add(ref BytesIn, n);
-                frame.Clear();
-                framer.Feed(buf, n, frame);
-                foreach (var f in frame) _in.Enqueue(f);
+                frames.Clear();
+                framer.Feed(buf, n, frames);
+                foreach (var f in frames) _in.Enqueue(f);
             }
         }
         catch (Exception e)

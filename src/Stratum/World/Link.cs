@@ -168,13 +168,13 @@ namespace Stratum.Game
         {
             bool any = false; foreach (var s in stacks) if (!s.Empty) any = true;
             if (!any) return;
-            var (b, by, bz) = Containers.SpotFor(_world.Get, Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.y), Mathf.FloorToInt(at.z));
+            var (bx, by, bz) = Containers.SpotFor(_world.Get, Mathf.FloorToInt(at.x), Mathf.FloorToInt(at.y), Mathf.FloorToInt(at.z));
             var all = new List<Stack>();
-            if (Blocks.Get(_world.Get(b, by, bz)).Container)
-                foreach (var s in Boxes.At(b, by, bz, 27)) if (!s.Empty) all.Add(s);
+            if (Blocks.Get(_world.Get(bx, by, bz)).Container)
+                foreach (var s in Boxes.At(bx, by, bz, 27)) if (!s.Empty) all.Add(s);
             foreach (var s in stacks) if (!s.Empty) all.Add(s);
-            Boxes.Put(b, by, bz, all.ToArray());
-            _world.Set(b, by, bz, Blocks.Satchel);
+            Boxes.Put(bx, by, bz, all.ToArray());
+            _world.Set(bx, by, bz, Blocks.Satchel);
         }
 
         public override void SetSign(Vector3Int at, string text)

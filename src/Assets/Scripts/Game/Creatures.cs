@@ -256,8 +256,7 @@ namespace Stratum.Game
             }
             if (s.Kind == MobKind.Imp)
             {
-                var j = m.Body;
-                j.localPosition = new Vector3(0, 0.55f, 0) + Vector3.up * (Mathf.Sin(Time.time * 3f + s.Id) * 0.06f);
+                m.Body.localPosition = new Vector3(0, 0.55f, 0) + Vector3.up * (Mathf.Sin(Time.time * 3f + s.Id) * 0.06f);
             }
             if (m.Wool != null)
             {
@@ -683,7 +682,7 @@ namespace Stratum.Game
 
         private void Villager(Model m)
         {
-            var robe = RobeBase; var skin = Hex(0xC89A7A); var brim = Hex(0x2E6A4A);
+            var robe = RobeBase; var skin = Hex(0xC89A7A); var hem = Hex(0x2E6A4A);
             foreach (var sx in new[] { -1, 1 })
             {
                 var leg = Pivot(m.Root, new Vector3(sx * 0.12f, 0.75f, 0));
@@ -692,7 +691,7 @@ namespace Stratum.Game
             }
             m.Body = Pivot(m.Root, new Vector3(0, 0.75f, 0));
             B(m, m.Body, 0, 0.30f, 0, 0.50f, 0.90f, 0.32f, robe);
-            B(m, m.Body, 0, 0.05f, 0, 0.52f, 0.10f, 0.34f, brim); // hem
+            B(m, m.Body, 0, 0.05f, 0, 0.52f, 0.10f, 0.34f, hem); // hem
             B(m, m.Body, 0, 0.45f, 0.20f, 0.56f, 0.16f, 0.16f, robe); // crossed collar
             B(m, m.Body, 0, 0.45f, 0.285f, 0.20f, 0.12f, 0.01f, skin, 0, false);
             m.Head = Pivot(m.Body, new Vector3(0, 0.76f, 0));

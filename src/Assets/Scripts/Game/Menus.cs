@@ -316,7 +316,7 @@ namespace Stratum.Game
         /// <summary>A centred card. Everything lives inside one so the panel moves as a unit.</summary>
         Image Card(GameObject screen, float w, float h, string title)
         {
-            var card = UIKit.Panel(screen.transform, "Card", UIKit.PanelCol, (Sprite)null);
+            var card = UIKit.Panel(screen.transform, "Card", UIKit.PanelCol, null);
             UIKit.Place(card.rectTransform, .5f, .5f, 0, 0, w, h);
             if (title != null)
             {
@@ -403,11 +403,11 @@ namespace Stratum.Game
                 thumb.transform.SetParent(row.transform, false);
                 UIKit.Place((RectTransform)thumb.transform, 0, .5f, 12, 0, 156, 88);
                 thumb.color = new Color(0.22f, 0.24f, 0.28f, 1);
-                string png = meta.Folder != null ? Path.Combine(meta.Folder, "thumb.jpg") : null;
-                if (png != null && File.Exists(png))
+                string jpg = meta.Folder != null ? Path.Combine(meta.Folder, "thumb.jpg") : null;
+                if (jpg != null && File.Exists(jpg))
                 {
                     var tex = new Texture2D(2, 2, TextureFormat.RGB24, false);
-                    if (tex.LoadImage(File.ReadAllBytes(png)))
+                    if (tex.LoadImage(File.ReadAllBytes(jpg)))
                     {
                         thumb.texture = tex; thumb.color = Color.white; _thumbs.Add(tex);
                     }

@@ -257,8 +257,8 @@ namespace Stratum.Game
             Shader.SetGlobalFloat(CloudCover, Mathf.Lerp(0.52f, 0.95f, rain));
 
             RenderSettings.ambientLight = ambient;
-            Color parchment = Color.Lerp(horizon, zenith, 0.25f); // fog continues the horizon band, no seam
-            RenderSettings.fogColor = parchment;
+            Color fog = Color.Lerp(horizon, zenith, 0.25f); // fog continues the horizon band, no seam
+            RenderSettings.fogColor = fog;
             if (Underwater) { RenderSettings.fogStartDistance = 0f; RenderSettings.fogEndDistance = 28f; }
             else
             {
@@ -294,7 +294,7 @@ namespace Stratum.Game
             if (_cloudPlane != null && !_cloudPlane.gameObject.activeSelf) _cloudPlane.gameObject.SetActive(true);
             var cam = Camera.main;
             if (cam != null && _cloudPlane != null)
-            { var p = cam.transform.position; _cloudPlane.position = new Vector3(p.x, 196f, p.z); cam.backgroundColor = parchment; }
+            { var p = cam.transform.position; _cloudPlane.position = new Vector3(p.x, 196f, p.z); cam.backgroundColor = fog; }
         }
 
         // clock toolkit

@@ -174,8 +174,7 @@ namespace Stratum.Game
         // "dig", "break" or "place" the block's material.
         public void Block(string kind, byte block, float vol = 1f)
         {
-            var m = Blocks.Get(block).Sound;
-            Play(kind + "_" + m, vol);
+            Play(kind + "_" + Blocks.Get(block).Sound, vol);
         }
 
         void Update()
@@ -290,22 +289,22 @@ namespace Stratum.Game
             var d = new float[n];
             var lp = new Svf();
             var smooth = new Svf();
-            float lp_, q, body, ring, ringScale = 0f;
+            float cutoff, q, body, ring, ringScale = 0f;
             switch (s)
             {
-                case Sound.Stone: lp_ = 2400; q = 0.6f; ring = 0.6f; body = 160; break;
-                case Sound.Earth: lp_ = 700;  q = 0.9f; ring = 0.5f; body = 90; break;
-                case Sound.Wood:  lp_ = 1900; q = 1.2f; ring = 0.2f; body = 120; break;
-                case Sound.Metal: lp_ = 4200; q = 1.4f; ring = 0.1f; body = 100; break;
-                case Sound.Gravel:lp_ = 900;  q = 0.25f; ring = 0.9f; body = 210; break;
-                case Sound.Snow:  lp_ = 3200; q = 1.5f; ring = 0f; body = 100; break;
-                case Sound.Glass: lp_ = 5000; q = 0.3f; ring = 0.2f; body = 1800; ringScale = 1f; break;
-                case Sound.Plant: lp_ = 1200; q = 1.3f; ring = 0.15f; body = 90; break;
-                case Sound.Fabric:lp_ = 3000; q = 0.2f; ring = 0.6f; body = 620; ringScale = 0.7f; break;
-                default:          lp_ = 600;  q = 1.2f; ring = 0.3f; body = 110; break;
+                case Sound.Stone: cutoff = 2400; q = 0.6f; ring = 0.6f; body = 160; break;
+                case Sound.Earth: cutoff = 700;  q = 0.9f; ring = 0.5f; body = 90; break;
+                case Sound.Wood:  cutoff = 1900; q = 1.2f; ring = 0.2f; body = 120; break;
+                case Sound.Metal: cutoff = 4200; q = 1.4f; ring = 0.1f; body = 100; break;
+                case Sound.Gravel:cutoff = 900;  q = 0.25f; ring = 0.9f; body = 210; break;
+                case Sound.Snow:  cutoff = 3200; q = 1.5f; ring = 0f; body = 100; break;
+                case Sound.Glass: cutoff = 5000; q = 0.3f; ring = 0.2f; body = 1800; ringScale = 1f; break;
+                case Sound.Plant: cutoff = 1200; q = 1.3f; ring = 0.15f; body = 90; break;
+                case Sound.Fabric:cutoff = 3000; q = 0.2f; ring = 0.6f; body = 620; ringScale = 0.7f; break;
+                default:          cutoff = 600;  q = 1.2f; ring = 0.3f; body = 110; break;
             }
             // Fibrous and soft materials, and metal, crackle as they are hit.
-            bool ringing = s == Sound.Wood || s == Sound.Snow || s == Sound.Plant ||
+            bool crackles = s == Sound.Wood || s == Sound.Snow || s == Sound.Plant ||
                 s == Sound.Metal;
 
             for (int i = 0; i < n; i++)
@@ -321,17 +320,17 @@ namespace Stratum.Game
                 // Granular crackle: break a continuous noise burst into short
                 // randomized grains so the hit has a tactile, irregular texture
                 // instead of one even hiss.
-                if (ringing)
+                if (crackles)
                 {
                     float grain = 0.4f + 0.6f * Mathf.Abs(Mathf.Sin(t * 260f + Mathf.Sin(t * 47f) * 3f));
                     snd *= grain;
                 }
-                lp.Step(snd, lp_ * (1f - prog * 0.4f), q);
+                lp.Step(snd, cutoff * (1f - prog * 0.4f), q);
                 // Metal and snow keep the band around the cutoff, lifted.
-                float body1 = s == Sound.Metal || s == Sound.Snow ? lp.Band * 1.4f : lp.Low;
+                float surface = s == Sound.Metal || s == Sound.Snow ? lp.Band * 1.4f : lp.Low;
                 // The body tone, dying away faster than the hit itself.
                 float ringy = Mathf.Sin(2f * Mathf.PI * body * t * (1f - prog * 0.3f)) * Mathf.Exp(-prog * 9f) * ring;
-                float note = body1 + ringy;
+                float note = surface + ringy;
 
                 // Materials with ring partials (glass, cloth) get a real
                 // second note: partials 2.76x (plate) and 5.4x (tube).
@@ -765,12 +764,12 @@ namespace Stratum.Game
         // sampled, which is also why there is no track in the repository.
         // Pure maths, without allocating a clip - so it can run off the main
         // thread.
-        static float[] TuneData(System.Random _r)
+        static float[] TuneData(System.Random r)
         {
             // Pentatonic over an octave and a half, a key picked per tune
             // and a bass note under every eighth step.
             float[] scale = { 0, 2, 4, 7, 9, 12, 14, 16, 19 };
-            float root = 220f * Mathf.Pow(2, _r.Next(-3, 3) / 12f);
+            float root = 220f * Mathf.Pow(2, r.Next(-3, 3) / 12f);
             int steps = 8;
             float stepLen = 0.62f;
             int totalSamples = (int)(Rate * (steps * 4 * stepLen + 4f));
@@ -778,12 +777,12 @@ namespace Stratum.Game
             int pos = 4;
             for (int i = 0; i < steps * 4; i++)
             {
-                if (_r.NextDouble() < 0.3f) continue;           // rests make phrases
-                pos = Mathf.Clamp(pos + _r.Next(-2, 3), 0, scale.Length - 1);
+                if (r.NextDouble() < 0.3f) continue;           // rests make phrases
+                pos = Mathf.Clamp(pos + r.Next(-2, 3), 0, scale.Length - 1);
                 float hz = root * Mathf.Pow(2, scale[pos] / 12f);
                 Pluck(d, (int)(i * stepLen * Rate), hz, 0.22f);
                 if (i % 8 == 0) Pluck(d, (int)(i * stepLen * Rate),
-                    root / 2 * Mathf.Pow(2, scale[_r.Next(0, 4)] / 12f), 0.16f);
+                    root / 2 * Mathf.Pow(2, scale[r.Next(0, 4)] / 12f), 0.16f);
             }
             // Echo: the melody back, quieter, in time.
             int delay = (int)(Rate * stepLen * 0.75f);
