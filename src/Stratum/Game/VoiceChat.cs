@@ -132,7 +132,7 @@ public sealed class VoiceChat : MonoBehaviour
             if (s.Src == null) continue;
             s.Src.Play();
             s.LastPos = 0; s.Played = 0; s.Cleared = 0;
-            s.Write = Jitter;                          // a little ahead of the playhead
+            s.Write = Jitter;                        // a little ahead of the playhead
         }
     }
 
